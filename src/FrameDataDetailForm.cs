@@ -90,9 +90,10 @@ public sealed class FrameDataDetailForm : Form
         {
             ushort value = entry.McWords[i];
             string address = entry.McHeadDevice.HasValue ? $"D{entry.McHeadDevice.Value + (uint)i}" : $"Word {i}";
-            // Command 0x1401 frames are marked as write values when transmitted and as write
-            // confirmations otherwise, and every other command is marked as read values.
-            detailGrid.Rows.Add(i + 1, address, value.ToString(System.Globalization.CultureInfo.InvariantCulture), $"0x{value:X4}", GetWordRawBytes(entry, i), entry.McCommand == 0x1401 ? entry.Direction == FrameDirection.Transmit ? "쓰기 값" : "쓰기 확인" : "읽기 값");
+            // Command 0x1401 frames are marked as write values when they are the request (only a
+            // reply has an end code) and as write confirmations otherwise, and every other command
+            // is marked as read values.
+            detailGrid.Rows.Add(i + 1, address, value.ToString(System.Globalization.CultureInfo.InvariantCulture), $"0x{value:X4}", GetWordRawBytes(entry, i), entry.McCommand == 0x1401 ? entry.McEndCode == null ? "쓰기 값" : "쓰기 확인" : "읽기 값");
         }
     }
     private void PopulateFields(FrameMonitorEntry entry)
@@ -152,9 +153,9 @@ public sealed class FrameDataDetailForm : Form
 
     private static string GetWordRawBytes(FrameMonitorEntry entry, int index)
     {
-        // Word data is read at fixed frame offsets, starting at byte 21 for a transmitted 0x1401
-        // write and at byte 11 otherwise, so word 3 of a read response sits at bytes 17 and 18.
-        int low = entry.Direction == FrameDirection.Transmit && entry.McCommand == 0x1401
+        // Word data is read at fixed frame offsets, starting at byte 21 for a 0x1401 write request
+        // and at byte 11 otherwise, so word 3 of a read response sits at bytes 17 and 18.
+        int low = entry.McEndCode == null && entry.McCommand == 0x1401
             ? 21 + index * 2
             : 11 + index * 2;
         // When the word's second byte lies beyond the frame, placeholder text is shown in place of

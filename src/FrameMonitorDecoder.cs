@@ -116,9 +116,9 @@ internal static class FrameMonitorDecoder
             return [];
 
         string normalized = value
-            .Replace("-", string.Empty, StringComparison.Ordinal)
-            .Replace(" ", string.Empty, StringComparison.Ordinal)
-            .Replace(",", string.Empty, StringComparison.Ordinal);
+            .Replace("-", string.Empty)
+            .Replace(" ", string.Empty)
+            .Replace(",", string.Empty);
 
         // The odd-length check runs before any conversion, so "ABC" fails without producing
         // partial output.
@@ -160,7 +160,7 @@ internal static class FrameMonitorDecoder
     /// <summary>
     /// The layout read here is a 7-byte MBAP header (transaction, protocol ID, length, unit ID),
     /// then the function code at 7 and function data from 8. Request and reply bodies differ for
-    /// the same function, so entry.Direction picks the layout: Send is read as a request and
+    /// the same function, so entry.Direction picks the layout: Transmit is read as a request and
     /// anything else as a reply.
     /// </summary>
     private static void DecodeModbus(FrameMonitorEntry entry)
@@ -231,7 +231,7 @@ internal static class FrameMonitorDecoder
 
         // For requests, start and quantity are stored on the entry; this is what lets the later
         // reply be labelled with real addresses.
-        if (entry.Direction == FrameDirection.Send)
+        if (entry.Direction == FrameDirection.Transmit)
         {
             if (function is 0x01 or 0x02 or 0x03 or 0x04)
             {
@@ -355,7 +355,7 @@ internal static class FrameMonitorDecoder
 
         // Only non-exception frames that have a function code reach this line.
         // AttachModbusResponseContext later replaces this text for paired replies.
-        entry.Summary = (entry.Direction == FrameDirection.Send ? "요청" : "응답") + " · " + functionName;
+        entry.Summary = (entry.Direction == FrameDirection.Transmit ? "요청" : "응답") + " · " + functionName;
     }
 
     /// <summary>
@@ -418,10 +418,10 @@ internal static class FrameMonitorDecoder
         AddField(entry, "데이터 길이", 16, 2, "데이터 항목 길이", "길이", dataItemLength.ToString());
         AddField(entry, "데이터 순번", 18, 2, "I/O 데이터 순번", "헤더", U16Le(data, 18).ToString());
 
-        // Direction sets where the payload starts. Send frames carry a 4-byte Run/Idle header at
-        // 20 with data at 24; received frames have data at 22.
-        bool isOutput = entry.Direction == FrameDirection.Send;
-        int payloadOffset = isOutput ? 24 : 22;
+        // Direction sets where the payload starts. Transmitted frames carry a 4-byte Run/Idle header
+        // at 20 with data at 24; received frames are Modeless, with data at 20.
+        bool isOutput = entry.Direction == FrameDirection.Transmit;
+        int payloadOffset = isOutput ? 24 : 20;
         if (isOutput)
             AddFieldIfAvailable(entry, "Run/Idle 헤더", 20, 4, "O→T 실행 상태 헤더", "명령", data, static (b, o) => $"0x{U32Le(b, o):X8}");
 
@@ -1081,7 +1081,7 @@ internal static class FrameMonitorDecoder
     {
         return command switch
         {
-            0x0401 => "랜덤 읽기",
+            0x0401 => "일괄 읽기",
             0x1001 => "일괄 읽기",
             0x1401 => "일괄 쓰기",
             _ => $"알 수 없는 명령 0x{command:X4}"

@@ -15,6 +15,9 @@ namespace Communications_tool
         public System.Drawing.ContentAlignment TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
         public string WriteValue = "0";
         public string CodeContent = "";
+        public bool UseScriptMode;
+        public string ProgramMode = SequenceProgramModes.Manual;
+        public string SequenceJson = "";
 
         // --- [순수 IO 제어용] ---
         public string CondTargetInfo = "";
@@ -30,6 +33,7 @@ namespace Communications_tool
         // --- [표기법 및 단위 독립 제어] ---
         public string DisplayFormat = "Dex";
         public int BitIndex;
+        public int BitLength = 1;
 
         // --- [클릭 이벤트/팝업 제어] ---
         public bool IsReadOnly = false;

@@ -107,13 +107,13 @@ internal sealed class VirtualBusClient : IAsyncDisposable
     private static async Task<string> GetPairingTokenAsync(Uri websocketEndpoint, CancellationToken cancellationToken)
     {
         // Any other scheme is rejected here, before any network traffic.
-        if (!string.Equals(websocketEndpoint.Scheme, Uri.UriSchemeWs, StringComparison.OrdinalIgnoreCase)
-            && !string.Equals(websocketEndpoint.Scheme, Uri.UriSchemeWss, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(websocketEndpoint.Scheme, "ws", StringComparison.OrdinalIgnoreCase)
+            && !string.Equals(websocketEndpoint.Scheme, "wss", StringComparison.OrdinalIgnoreCase))
         {
             throw new ArgumentException("Virtual Bus endpoint must use ws:// or wss://.", nameof(websocketEndpoint));
         }
 
-        var httpScheme = websocketEndpoint.Scheme.Equals(Uri.UriSchemeWss, StringComparison.OrdinalIgnoreCase)
+        var httpScheme = websocketEndpoint.Scheme.Equals("wss", StringComparison.OrdinalIgnoreCase)
             ? Uri.UriSchemeHttps
             : Uri.UriSchemeHttp;
         var tokenUri = new UriBuilder(httpScheme, websocketEndpoint.Host, websocketEndpoint.Port, "/api/virtualbus-token").Uri;
