@@ -588,7 +588,9 @@ namespace Communications_tool
                 addRow("Write Value:", txtWriteValue);
                 addRow("Options:", chkMulti);
                 Label lblMulti = new Label() { Text = "Multi Targets:", AutoSize = true };
-                tlp.Controls.Add(lblMulti); tlp.Controls.Add(pnlMulti); tlp.SetColumnSpan(pnlMulti, 2);
+                // The label spans both columns too, so the panel starts its own row; Mono's table
+                // layout throws on a two-column span that starts in the second column.
+                tlp.Controls.Add(lblMulti); tlp.SetColumnSpan(lblMulti, 2); tlp.Controls.Add(pnlMulti); tlp.SetColumnSpan(pnlMulti, 2);
 
                 // Targets are stored as entries separated by ';', with empty entries removed.
                 // Entry n fills row n, and the rows after the last entry stay blank.

@@ -119,7 +119,7 @@ namespace Communications_tool
                 pendingVirtualBusOutputWords = VirtualBusProtocol.NormalizeWords(words);
                 // A null mapping becomes an empty dictionary. The copy uses case-insensitive keys,
                 // so later lookups by label address ignore case.
-                pendingVirtualBusOutputValues = new Dictionary<string, int>(mappedValues ?? new Dictionary<string, int>(), StringComparer.OrdinalIgnoreCase);
+                pendingVirtualBusOutputValues = (mappedValues ?? new Dictionary<string, int>()).ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase);
                 // A flush loop is already running and will pick up these newer pending values on
                 // its next pass.
                 if (virtualBusOutputRefreshScheduled)

@@ -518,9 +518,9 @@ namespace Communications_tool
                         // the UI keeps editing.
                         if (InvokeRequired)
                         {
-                            (txWords, mappedInputs) = Invoke(() => (
+                            (txWords, mappedInputs) = ((ushort[], Dictionary<string, int>))Invoke(new Func<(ushort[], Dictionary<string, int>)>(() => (
                                 ReadEipWordsFromGrid(dgvVirtualBusOutput),
-                                new Dictionary<string, int>(virtualBusMappedInputValues, StringComparer.OrdinalIgnoreCase)));
+                                new Dictionary<string, int>(virtualBusMappedInputValues, StringComparer.OrdinalIgnoreCase))));
                         }
                         else
                         {

@@ -78,7 +78,9 @@ public partial class Form1 : Form
 
         if (!IsDisposed && IsHandleCreated)
         {
-            BeginInvoke(new Action(Close));
+            // Mono ignores a close request to a disabled form, so the form is enabled again just
+            // before the second close.
+            BeginInvoke(new Action(() => { Enabled = true; Close(); }));
         }
     }
 

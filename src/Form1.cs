@@ -260,6 +260,9 @@ namespace Communications_tool
             hmiPages[index].btn.Dispose();
             hmiPages.RemoveAt(index);
 
+            // The open page's edits are stored in its slot first; if the open page is the one
+            // deleted, the re-index below drops that slot.
+            hmiPageStates[currentHmiPageIndex] = GetCanvasStateStr();
             // Re-index states
             var newStates = new Dictionary<int, string>(hmiPageStates);
             hmiPageStates.Clear();
@@ -276,7 +279,9 @@ namespace Communications_tool
                 }
             }
 
-            // Select another page
+            // Select another page; deleting a page before the open one moves the open page down
+            // by one.
+            if (index < currentHmiPageIndex) currentHmiPageIndex--;
             int nextIndex = Math.Min(currentHmiPageIndex, hmiPages.Count - 1);
             // The index is clamped to the new range, so deleting the last of three pages while it
             // is open moves to index 1, and setting it before loading keeps the deleted page's
@@ -286,8 +291,8 @@ namespace Communications_tool
             undoStack.Clear();
             redoStack.Clear();
 
-            // Unlike SelectHmiPage, this loads directly without saving the canvas first, because
-            // that canvas may belong to the page just removed.
+            // Unlike SelectHmiPage, nothing is saved here: the open canvas went into its slot
+            // before the re-index, and it may belong to the page just removed.
             LoadCanvasStateStr(hmiPageStates.GetValueOrDefault(currentHmiPageIndex, ""));
             ReResolveHmiGrids();
             currentStateStr = GetCanvasStateStr();
@@ -686,7 +691,7 @@ namespace Communications_tool
                         // Once a branch has finished successfully, the search starts after it,
                         // which cycles through branches. While a branch is still running or has
                         // failed, the search starts again at 0.
-                        bool previousFinished = branchTask.IsCompletedSuccessfully;
+                        bool previousFinished = branchTask.Status == TaskStatus.RanToCompletion;
                         int searchStart = previousFinished && lastBranch >= 0
                             ? lastBranch + 1
                             : 0;

@@ -198,7 +198,7 @@ namespace Communications_tool
             if (IsExpandedChildRow(dgv.Rows[rowIdx])) return;
 
             // 먼저 기존에 표시된 하위 비트/바이트 확장 행들을 제거
-            RemoveExpandedChildren(dgv, rowIdx, removeValueSelectionHelpers: true);
+            RemoveExpandedChildren(dgv, rowIdx, includeByteRows: true);
 
             // A 32-bit mode needs a partner row below. On the last row nothing changes, apart from
             // the children already removed above.
@@ -293,7 +293,7 @@ namespace Communications_tool
                 // value goes in column 2, the column the EIP handlers read.
                 int ridx = dgv.Rows.Add("+", rowName, initVal);
                 dgv.Rows[ridx].Cells[0].Style.BackColor = Color.LightGray;
-                SetHierarchyIdStyle(dgv, ridx, isParent: true);
+                SetHierarchyIdStyle(dgv, ridx, bold: true);
             }
         }
         #endregion

@@ -152,7 +152,7 @@ namespace Communications_tool
                     {
                         // A clone is used so that the live widget's GridKey is not rewritten.
                         HmiTag mirrorTag = tag.Clone();
-                        mirrorTag.GridKey = tag.GridKey.Replace("[EIP]", "[Virtual Bus]", StringComparison.Ordinal);
+                        mirrorTag.GridKey = tag.GridKey.Replace("[EIP]", "[Virtual Bus]");
                         WriteHmiWord(mirrorTag, mirrorTag.WriteValue);
                     }
                 }
