@@ -163,7 +163,7 @@ public class LinkTabTests
                 Ui.Field<ComboBox>(form, "cbSocketEndian").SelectedItem = endian;
                 Ui.Field<TextBox>(form, "txtSocketSend").Text = text;
                 received.Text = "";
-                Ui.Find<Button>(form, "Send").PerformClick();
+                Ui.Find<Button>(Ui.Field<TabControl>(form, "tabControl").SelectedTab, "Send").PerformClick();
                 Assert.True(Ui.PumpUntil(() => received.Text.StartsWith(expected)), received.Text);
             }
             Send("String", "Little Endian", "START", "START");
@@ -264,10 +264,8 @@ public class LinkTabTests
     public void ClosingTheWindowStopsTheOpenLinks()
     {
         using var standIn = StandIn.Start("modbus", "eip", "virtualbus", "echo", "--port", "9051");
-        Ui.Run(() =>
+        WithForm(form =>
         {
-            var form = new Form1();
-            form.Show();
             void Open(string tab, string ip, string button, string label, string connected)
             {
                 SelectTab(form, tab);
