@@ -54,7 +54,7 @@ public sealed class FrameDataDetailForm : Form
         else PopulateFields(entry);
     }
 
-    private static DataGridView CreateDetailGrid()
+    internal static DataGridView CreateDetailGrid()
     {
         var grid = new DataGridView
         {

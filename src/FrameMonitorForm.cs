@@ -143,19 +143,9 @@ internal sealed class FrameMonitorForm : Form
 
     private static DataGridView CreateGrid(params (string Header, float Weight)[] columns)
     {
-        var grid = new DataGridView
-        {
-            Dock = DockStyle.Fill,
-            ReadOnly = true,
-            AllowUserToAddRows = false,
-            AllowUserToDeleteRows = false,
-            AllowUserToResizeRows = false,
-            RowHeadersVisible = false,
-            SelectionMode = DataGridViewSelectionMode.FullRowSelect,
-            MultiSelect = false,
-            AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
-            BackgroundColor = Color.White
-        };
+        // The same read-only table as the details window; a row's own tint wins over its
+        // alternating colour.
+        DataGridView grid = FrameDataDetailForm.CreateDetailGrid();
         foreach (var (header, weight) in columns)
             grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = header, FillWeight = weight, SortMode = DataGridViewColumnSortMode.NotSortable });
         return grid;
