@@ -15,9 +15,9 @@ namespace Communications_tool
     public partial class Form1 : Form
     {
         /// <summary>
-        /// Builds the full Virtual Bus tab: a toolbar with port, status, quick-input and
-        /// remote-command controls, then a three-row body of project labels, remote IO mapping and
-        /// raw word grids. tabControl must already exist; the null-forgiving access throws if it
+        /// Builds the full Virtual Bus tab: a toolbar with port, status, quick-input,
+        /// remote-command and frame monitor controls, then a three-row body of project labels,
+        /// remote IO mapping and raw word grids. tabControl must already exist; the null-forgiving access throws if it
         /// does not.
         /// </summary>
         private void InitVirtualBusTabV28Legacy()
@@ -56,7 +56,7 @@ namespace Communications_tool
             btnVirtualBusRemoteStop = CreateVirtualBusRemoteButton("Stop", "stop");
             btnVirtualBusRemoteReset = CreateVirtualBusRemoteButton("Reset", "reset");
             btnVirtualBusRemoteClearAlarm = CreateVirtualBusRemoteButton("Clear alarm", "clearAlarm");
-            topTools.Controls.AddRange(new Control[] { info, portLabel, txtVirtualBusPort, btnVirtualBusOpen, lblVirtualBusStatus, lblVirtualBusProject, lblVirtualBusIoStatus, quickLabel, cbVirtualBusAddress, txtVirtualBusValue, btnOn, btnOff, btnPulse, btnAllOff, lblVirtualBusLastTx, lblVirtualBusLastRx, lblVirtualBusRemote, btnVirtualBusRemoteStart, btnVirtualBusRemoteStop, btnVirtualBusRemoteReset, btnVirtualBusRemoteClearAlarm });
+            topTools.Controls.AddRange(new Control[] { info, portLabel, txtVirtualBusPort, btnVirtualBusOpen, lblVirtualBusStatus, lblVirtualBusProject, lblVirtualBusIoStatus, quickLabel, cbVirtualBusAddress, txtVirtualBusValue, btnOn, btnOff, btnPulse, btnAllOff, lblVirtualBusLastTx, lblVirtualBusLastRx, lblVirtualBusRemote, btnVirtualBusRemoteStart, btnVirtualBusRemoteStop, btnVirtualBusRemoteReset, btnVirtualBusRemoteClearAlarm, CreateFrameMonitorButton("Virtual Bus") });
 
             var labelBox = new GroupBox { Text = "OLP project labels (In = control / Out = monitor)", Dock = DockStyle.Fill, Padding = new Padding(5) };
             var searchPanel = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 34, WrapContents = false, Padding = new Padding(0) };
@@ -98,7 +98,7 @@ namespace Communications_tool
             virtualBody.Controls.Add(ioSplit, 0, 2);
             page.Controls.Add(virtualBody);
             page.Controls.Add(topTools);
-            topTools.BringToFront();
+            virtualBody.BringToFront();
             // These renders run last, after every grid, label and text box field above has been
             // assigned.
             RenderVirtualBusLabels();

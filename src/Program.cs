@@ -235,7 +235,7 @@ namespace Communications_tool
             InitEtherNetIPTab();
             InitMcProtocolTab();
             InitSocketTab();
-            InitVirtualBusTabV28();
+            InitVirtualBusTabV28Legacy();
             InitHmiBuilderTab();
         }
 

@@ -10,7 +10,9 @@
  * its defaults. Options belong to the mode before them:
  *   modbus     [--port 502]                       Modbus TCP slave on 127.0.0.1, unit 1
  *   eip        [--port 44818] [--udp-port 2223]   EtherNet/IP adapter (UDP I/O on --udp-port)
- *   mc         [--host 127.0.0.1] [--port 5000]   robot dialing the PC's MC server
+ *   mc         [--host H] [--port 5000]           robot dialing the PC's MC server; H defaults to
+ *                                                 the first IPv4 address of this machine's name,
+ *                                                 the MC tab's first PC IP
  *   virtualbus [--port 8765]                      virtual bus broker and OLP (HTTP token, WebSocket)
  *   echo       [--port 9000]                      TCP echo peer
  * Each mode prints "ready <mode> <endpoint>" once it listens (mc once it starts dialing), then
@@ -28,7 +30,7 @@ internal static class Program
     {
         ["modbus"] = o => ModbusSlave.Start(Number(o, "port", 502)),
         ["eip"] = o => EipAdapter.Start(Number(o, "port", 44818), Number(o, "udp-port", 2223)),
-        ["mc"] = o => McRobot.Start(o.TryGetValue("host", out var host) ? host : "127.0.0.1", Number(o, "port", 5000)),
+        ["mc"] = o => McRobot.Start(o.TryGetValue("host", out var host) ? host : FirstHostAddress(), Number(o, "port", 5000)),
         ["virtualbus"] = o => VirtualBusBroker.Start(Number(o, "port", 8765)),
         ["echo"] = o => Serve(Listen("echo", Number(o, "port", 9000)), (_, stream) =>
         {
@@ -82,6 +84,10 @@ internal static class Program
 
     private static int Number(Dictionary<string, string> options, string name, int fallback) =>
         options.TryGetValue(name, out var text) ? int.Parse(text) : fallback;
+
+    /// <summary>The address the MC tab listens on by default: the first IPv4 address of this machine's name.</summary>
+    private static string FirstHostAddress() =>
+        Dns.GetHostEntry(Dns.GetHostName()).AddressList.FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork)?.ToString() ?? "127.0.0.1";
 
     /// <summary>Runs work on a background thread; an error ends only that thread, with a line on stderr.</summary>
     internal static void Spawn(Action work) => new Thread(() =>

@@ -108,10 +108,8 @@ public class LinkTabTests
             var status = Ui.Field<Label>(form, "lblMcStatus");
             var write = Ui.Field<DataGridView>(form, "dgvMcWrite");
             var read = Ui.Field<DataGridView>(form, "dgvMcRead");
-            // The list holds what this machine's name resolves to (192.0.2.2 under Mono here), so
-            // loopback is added as on a machine whose name resolves to it.
-            if (!ip.Items.Contains("127.0.0.1")) ip.Items.Add("127.0.0.1");
-            ip.SelectedItem = "127.0.0.1";
+            // The list's first address is the one the stand-in dials by default.
+            string pcIp = (string)ip.SelectedItem;
             Ui.Field<TextBox>(form, "txtMcPort").Text = "5050";
             open.PerformClick();
             Assert.Equal("Close Port", open.Text);
@@ -120,7 +118,7 @@ public class LinkTabTests
             // The robot reads D0.. and writes what it read to D1000..
             Assert.True(TypeIntoCell(write, 0, "777"));
             Assert.True(Ui.PumpUntil(() => Value(read, 0) == "777"), Value(read, 0));
-            Assert.StartsWith("Client connected: 127.0.0.1:", status.Text);
+            Assert.StartsWith($"Client connected: {pcIp}:", status.Text);
             // Replies are shown with their requests' D ranges.
             MonitorShows(form, "D0~D127", "D1000~D1127");
 
@@ -198,55 +196,32 @@ public class LinkTabTests
     }
 
     [Fact]
-    public void VirtualBusInputWordsComeBackFromTheOlp()
+    public void VirtualBusHelloFillsTheProjectViewsAndInputWordsComeBackFromTheOlp()
     {
         using var standIn = StandIn.Start("virtualbus");
         WithForm(form =>
         {
-            SelectTab(form, "Virtual Bus");
+            TabPage page = SelectTab(form, "Virtual Bus");
             var open = Ui.Field<Button>(form, "btnVirtualBusOpen");
             var status = Ui.Field<Label>(form, "lblVirtualBusStatus");
             open.PerformClick();
             Assert.True(Ui.PumpUntil(() => status.Text == "OLP: StandIn Robot" && open.Text == "Disconnect"), status.Text);
+            var project = Ui.Field<Label>(form, "lblVirtualBusProject");
+            Assert.True(Ui.PumpUntil(() => project.Text == "OLP: StandIn Robot  Model: DeviceStandIn  Labels: 10"), project.Text);
+            Assert.Equal(10, Ui.Field<DataGridView>(form, "dgvVirtualBusLabels").Rows.Count);
+            Assert.Equal(4, Ui.Field<DataGridView>(form, "dgvVirtualBusRemoteMapping").Rows.Count);
+
             var write = Ui.Field<DataGridView>(form, "dgvVirtualBusOutput");
             var read = Ui.Field<DataGridView>(form, "dgvVirtualBusInput");
             Assert.True(TypeIntoCell(write, 0, "321"));
             Assert.True(Ui.PumpUntil(() => Value(read, 0) == "321"), Value(read, 0));
             MonitorShows(form, "WebSocket · inputSnapshot", "WebSocket · outputSnapshot");
 
-            open.PerformClick();
-            Assert.True(Ui.PumpUntil(() => status.Text == "Disconnected" && open.Text == "Connect"), status.Text);
-        });
-    }
-
-    /// <summary>
-    /// The tab the program builds has no label, picker or remote-command controls; only the fuller
-    /// builder (InitVirtualBusTabV28Legacy, not called by the program) makes them, so it is built here.
-    /// </summary>
-    [Fact]
-    public void VirtualBusHelloFillsTheProjectViewsAndItsInputsCanBeSet()
-    {
-        using var standIn = StandIn.Start("virtualbus");
-        WithForm(form =>
-        {
-            typeof(Form1).GetMethod("InitVirtualBusTabV28Legacy", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, null);
-            TabControl tabs = Ui.Field<TabControl>(form, "tabControl");
-            TabPage page = tabs.TabPages[tabs.TabPages.Count - 1];
-            tabs.SelectedTab = page;
-            var open = Ui.Field<Button>(form, "btnVirtualBusOpen");
-            open.PerformClick();
-            var project = Ui.Field<Label>(form, "lblVirtualBusProject");
-            Assert.True(Ui.PumpUntil(() => project.Text == "OLP: StandIn Robot  Model: DeviceStandIn  Labels: 10"), project.Text);
-            Assert.Equal(10, Ui.Field<DataGridView>(form, "dgvVirtualBusLabels").Rows.Count);
-            Assert.Equal(4, Ui.Field<DataGridView>(form, "dgvVirtualBusRemoteMapping").Rows.Count);
-
             // "Speed" is InW[32], the first word of the write grid; the OLP loops it back to OutW[32].
             var picker = Ui.Field<ComboBox>(form, "cbVirtualBusAddress");
             picker.SelectedItem = picker.Items.Cast<VirtualBusAddressChoice>().Single(c => c.Label == "Speed");
             Ui.Field<TextBox>(form, "txtVirtualBusValue").Text = "1234";
             Ui.Find<Button>(page, "ON").PerformClick();
-            var write = Ui.Field<DataGridView>(form, "dgvVirtualBusOutput");
-            var read = Ui.Field<DataGridView>(form, "dgvVirtualBusInput");
             Assert.Equal("1234", Value(write, 0));
             Assert.True(Ui.PumpUntil(() => Value(read, 0) == "1234"), Value(read, 0));
 
@@ -256,7 +231,7 @@ public class LinkTabTests
             Assert.True(Ui.PumpUntil(() => Value(write, 0) == "1234", 2000), Value(write, 0));
 
             open.PerformClick();
-            Assert.True(Ui.PumpUntil(() => Ui.Field<Label>(form, "lblVirtualBusStatus").Text == "Disconnected"));
+            Assert.True(Ui.PumpUntil(() => status.Text == "Disconnected" && open.Text == "Connect"), status.Text);
         });
     }
 
@@ -350,11 +325,12 @@ public class LinkTabTests
     }
 
     /// <summary>Brings a tab to the front; a button on a hidden tab ignores PerformClick.</summary>
-    private static void SelectTab(Form1 form, string text)
+    private static TabPage SelectTab(Form1 form, string text)
     {
         TabControl tabs = Ui.Field<TabControl>(form, "tabControl");
         tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == text);
         Ui.Pump(100);
+        return tabs.SelectedTab;
     }
 
     private static string? Value(DataGridView grid, int row) => grid.Rows[row].Cells[grid.Columns.Count - 1].Value?.ToString();
