@@ -435,7 +435,7 @@ namespace Communications_tool
                 string normalizedIdKey;
                 int normalizedBitLength;
                 string errorMessage;
-                if (TryBuildBitFieldParts(txtBitFieldStart.Text, (int)numBitFieldLength.Value, out normalizedIdKey, out normalizedBitLength, out parsedStartBit, out errorMessage))
+                if (TryBuildBitFieldParts(txtBitFieldStart.Text, (int)numBitFieldLength.Value, out normalizedIdKey, out parsedStartBit, out normalizedBitLength, out errorMessage))
                 {
                     string inputKey = txtBitFieldStart.Text.Trim();
                     // For an input such as "In[3]" with a parsed start bit of 5, the preview reads
@@ -576,7 +576,7 @@ namespace Communications_tool
             List<(TextBox addr, TextBox val, string prefix)> multiRows = null;
             if (tag.Type == "WordBtn")
             {
-                txtWriteValue = new TextBox() { Text = tag.WriteValue };
+                txtWriteValue = new TextBox() { Text = tag.WriteValue, Enabled = !tag.UseMultiTarget };
                 chkMulti = new CheckBox() { Text = "Multiple Write (Max 10)", Checked = tag.UseMultiTarget, AutoSize = true };
                 // Panel width 160+100+60 for address, value and Set button; it spans both layout
                 // columns.
@@ -667,6 +667,9 @@ namespace Communications_tool
             // and returns with the dialog still open; fields assigned before that check remain on
             // the tag.
             btnOk.Click += (s, ev) => {
+                // A read-only word is forced to the InW direction first, which refills the address
+                // list, so the grid key below follows the forced direction.
+                if (tag.Type == "Word" && chkReadOnly != null && chkReadOnly.Checked && cbDir != null) cbDir.SelectedIndex = 0;
                 // Same grid choice as populateAddresses, so the saved key names the grid the
                 // address was listed from.
                 string gridKey = "";
@@ -832,7 +835,6 @@ namespace Communications_tool
                         tag.MultiTargetInfo = "";
                     }
                 }
-                if (tag.Type == "Word" && chkReadOnly != null && chkReadOnly.Checked && cbDir != null) cbDir.SelectedIndex = 0;
                 if (chkShowAddrAndText != null) tag.ShowAddressAndText = chkShowAddrAndText.Checked;
                 if (cbAction != null) tag.ActionType = cbAction.SelectedItem?.ToString() ?? "Toggle";
 
@@ -859,7 +861,7 @@ namespace Communications_tool
             // Modeless for script blocks and multi-write buttons, so the main form stays usable
             // for picking targets; other types block until the dialog closes.
             if (isLargeDialog) f.Show(this);
-            else f.ShowDialog(this);
+            else { f.ShowDialog(this); f.Dispose(); }
         }
     }
 }

@@ -378,12 +378,12 @@ namespace Communications_tool
         }
 
         /// <summary>
-        /// Returns the first entry whose command matches in any case, in list order, whether or not
-        /// that entry is marked Mapped.
+        /// Returns the first entry marked Mapped whose command matches in any case, in list order;
+        /// an unmapped entry counts as none, so its button stays disabled.
         /// </summary>
         private VirtualBusRemoteIoMapping FindVirtualBusRemoteCommand(string command)
         {
-            return virtualBusRemoteIoMappings.FirstOrDefault(mapping => string.Equals(mapping.Command, command, StringComparison.OrdinalIgnoreCase));
+            return virtualBusRemoteIoMappings.FirstOrDefault(mapping => mapping.Mapped && string.Equals(mapping.Command, command, StringComparison.OrdinalIgnoreCase));
         }
 
         private void RenderVirtualBusRemoteCommands()

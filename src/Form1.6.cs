@@ -459,8 +459,10 @@ namespace Communications_tool
         private void VirtualBusOutput_CellValueChanged(object sender, DataGridViewCellEventArgs e)
         {
             if (e.RowIndex < 0 || dgvVirtualBusOutput == null || e.ColumnIndex != dgvVirtualBusOutput.Columns.Count - 1) return;
-            // The reported value is word 0 of the full snapshot, whichever row changed.
-            ushort inW = ReadEipWordsFromGrid(dgvVirtualBusOutput).FirstOrDefault();
+            // The reported value is word 0 of the full snapshot until the changed word is known
+            // below.
+            ushort[] txWords = ReadEipWordsFromGrid(dgvVirtualBusOutput);
+            ushort inW = txWords.FirstOrDefault();
             // The last-TX label is written only for user edits; during programmatic writes the
             // caller sets its own text.
             if (!virtualBusGridUpdating && lblVirtualBusLastTx != null)
@@ -476,6 +478,7 @@ namespace Communications_tool
             string address = wordIndex >= 0 ? $"InW[{EIP_START_INDEX + wordIndex}]" : "input word";
             if (wordIndex >= 0)
             {
+                inW = txWords.ElementAtOrDefault(wordIndex);
                 // A project label address for this word, if one exists, replaces the generic
                 // InW[n] form.
                 string projectAddress = GetVirtualBusProjectAddress("INW", EIP_START_INDEX + wordIndex);

@@ -124,7 +124,8 @@ public partial class Form1 : Form
                 {
                     // A missing ioType gives -1 and a missing length gives 0, and both are
                     // filtered out below. A field of the wrong JSON kind throws
-                    // InvalidOperationException, which skips only that entry.
+                    // InvalidOperationException, and a fractional or out-of-range number
+                    // FormatException; either skips only that entry.
                     int ioType = item.TryGetProperty("ioType", out var ioTypeElement) ? ioTypeElement.GetInt32() : -1;
                     int funcId = item.TryGetProperty("funcId", out var funcIdElement) ? funcIdElement.GetInt32() : -1;
                     int memAddr = item.TryGetProperty("memAddr", out var memAddrElement) ? memAddrElement.GetInt32() : -1;
@@ -165,6 +166,9 @@ public partial class Form1 : Form
                 {
                 }
                 catch (InvalidOperationException)
+                {
+                }
+                catch (FormatException)
                 {
                 }
             }

@@ -262,7 +262,13 @@ namespace Communications_tool
             int selectionStart = editor.SelectionStart;
             int selectionLength = editor.SelectionLength;
             var baseFont = editor.Font;
-            var keywordFont = new Font(editor.Font, FontStyle.Bold);
+            // The bold font is made once per editor and kept in its Tag until the editor is
+            // disposed, so repeated passes do not pile up font handles.
+            if (!(editor.Tag is Font keywordFont))
+            {
+                editor.Tag = keywordFont = new Font(editor.Font, FontStyle.Bold);
+                editor.Disposed += (s, e) => keywordFont.Dispose();
+            }
             // WM_SETREDRAW with 0 stops painting while the many Select calls below run, so the
             // user does not see the selection jump; the finally block switches it back on and
             // invalidates even if a pattern throws.
@@ -329,9 +335,10 @@ namespace Communications_tool
         private void UpdateHmiScriptEditorStatus(RichTextBox editor, Label lineNumbers, Label status)
         {
             int lineCount = Math.Max(1, editor.Lines.Length);
-            // The gutter is rebuilt as the full list 1..lineCount; an empty editor still shows
-            // "1".
-            lineNumbers.Text = string.Join(Environment.NewLine, Enumerable.Range(1, lineCount));
+            // The gutter is rebuilt from the first visible line to lineCount, so its numbers stay
+            // beside their lines when the editor scrolls; an empty editor still shows "1".
+            int firstVisibleLine = editor.GetLineFromCharIndex(editor.GetCharIndexFromPosition(Point.Empty));
+            lineNumbers.Text = string.Join(Environment.NewLine, Enumerable.Range(firstVisibleLine + 1, Math.Max(1, lineCount - firstVisibleLine)));
             int line = editor.GetLineFromCharIndex(editor.SelectionStart) + 1;
             var diagnostic = status.Tag as Tuple<string, Color>;
             // A label with no stored diagnostic reads as a gray "Checking...".
@@ -514,8 +521,8 @@ namespace Communications_tool
         }
 
         /// <summary>
-        /// Returns the first non-child row whose id matches idKey, or null for an empty key or no
-        /// match.
+        /// Returns the non-child row whose id matches idKey, an exact id before a looser match, or
+        /// null for an empty key or no match.
         /// </summary>
         private DataGridViewRow FindRowByIdKey(DataGridView dgv, string idKey, int idCol)
         {
@@ -530,19 +537,20 @@ namespace Communications_tool
             Match m = Regex.Match(key, @"^(InW|OutW|InB|OutB|In|Out)\[\d+\](?=\s|$)");
             if (m.Success) key = m.Value;
 
+            DataGridViewRow looseMatch = null;
             foreach (DataGridViewRow row in dgv.Rows)
             {
                 if (row.IsNewRow || IsExpandedChildRow(row)) continue;
                 string cellId = (row.Cells[idCol].Value?.ToString() ?? "").Replace("↪", "").Trim();
                 if (cellId == key) return row;
                 int space = cellId.IndexOf(' ');
-                // Rows are tried in grid order against three tests: exact id, the first word of
-                // the cell, or the key as a whole token bounded by non-word characters, so "Speed
-                // (OutW[4])" matches "OutW[4]".
-                if (space > 0 && cellId.Substring(0, space) == key) return row;
-                if (Regex.IsMatch(cellId, @"(^|\W)" + Regex.Escape(key) + @"(\W|$)")) return row;
+                // An exact id wins wherever it stands. Otherwise the first row in grid order whose
+                // cell starts with the key as its first word, or holds the key as a whole token
+                // bounded by non-word characters, is taken, so "Speed (OutW[4])" matches "OutW[4]".
+                if (looseMatch == null && space > 0 && cellId.Substring(0, space) == key) looseMatch = row;
+                if (looseMatch == null && Regex.IsMatch(cellId, @"(^|\W)" + Regex.Escape(key) + @"(\W|$)")) looseMatch = row;
             }
-            return null;
+            return looseMatch;
         }
 
         /// <summary>

@@ -449,6 +449,8 @@ namespace Communications_tool
         private void ShowSelectionContextMenu(Control sender, Point location)
         {
             var menu = new ContextMenuStrip();
+            // Disposed once it has closed and the clicked item's action has run.
+            menu.Closed += (s, e) => BeginInvoke(new Action(menu.Dispose));
             menu.Items.Add("Copy", null, (s, e) => CopySelection());
             menu.Items.Add("Paste", null, (s, e) => PasteSelection());
             menu.Items.Add("Delete", null, (s, e) => DeleteSelection());

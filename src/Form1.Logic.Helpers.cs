@@ -52,6 +52,7 @@ namespace Communications_tool
             if (string.IsNullOrEmpty(idKey)) return null;
             string search = idKey.Trim().Replace("↪", "").Trim();
 
+            System.Windows.Forms.DataGridViewRow looseMatch = null;
             foreach (System.Windows.Forms.DataGridViewRow row in dgv.Rows)
             {
                 if (row.IsNewRow) continue;
@@ -65,14 +66,14 @@ namespace Communications_tool
                 // 2. 前綴比對：cellVal 開頭是 "M" 然後後面是空白
                 //    避免 "MI" 被當作 "M" 的 prefix 誤判
                 int space = cellVal.IndexOf(' ');
-                if (space > 0 && cellVal.Substring(0, space) == search) return row;
+                if (looseMatch == null && space > 0 && cellVal.Substring(0, space) == search) looseMatch = row;
 
                 // 3. 最寬鬆：Regex word boundary
-                if (System.Text.RegularExpressions.Regex.IsMatch(cellVal,
+                if (looseMatch == null && System.Text.RegularExpressions.Regex.IsMatch(cellVal,
                     "(^|\\W)" + System.Text.RegularExpressions.Regex.Escape(search) + "(\\W|$)"))
-                    return row;
+                    looseMatch = row;
             }
-            return null;
+            return looseMatch;
         }
 
         private (System.Windows.Forms.DataGridView Grid, System.Windows.Forms.DataGridViewRow Row,
@@ -439,8 +440,9 @@ namespace Communications_tool
             else
             {
                 dgv.Rows[r1].Tag = mode; dgv.Rows[r1].DefaultCellStyle.BackColor = Color.LightCyan; for (int i = 0; i < actualCol; i++) dgv.Rows[r1].Cells[i].Style.BackColor = Color.LightCyan;
+                UpdateDisplayedValue32(dgv, r1, actualCol);
                 dgv.Rows[r1 + 1].Tag = "LINKED"; dgv.Rows[r1 + 1].Cells[actualCol].Value = "---"; dgv.Rows[r1 + 1].DefaultCellStyle.BackColor = Color.LightGray; for (int i = 0; i < actualCol; i++) dgv.Rows[r1 + 1].Cells[i].Style.BackColor = Color.LightGray;
-                dgv.Rows[r1 + 1].ReadOnly = true; UpdateDisplayedValue32(dgv, r1, actualCol);
+                dgv.Rows[r1 + 1].ReadOnly = true;
             }
         }
 

@@ -211,7 +211,7 @@ namespace Communications_tool
             if (index < 0 || index >= hmiPages.Count) return;
 
             // Builds a small modal dialog, and Enter confirms through AcceptButton.
-            var form = new Form { Text = "Rename Page", Size = new Size(270, 110), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false };
+            using var form = new Form { Text = "Rename Page", Size = new Size(270, 110), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false };
             var txtName = new TextBox { Text = hmiPages[index].btn.Text, Location = new Point(10, 12), Width = 230 };
             var btnOk = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(85, 42), Width = 80 };
             form.Controls.AddRange(new Control[] { txtName, btnOk });
@@ -233,6 +233,8 @@ namespace Communications_tool
             if (index < 0 || index >= hmiPages.Count) return;
 
             var menu = new ContextMenuStrip();
+            // Disposed once it has closed and the clicked item's action has run.
+            menu.Closed += (s, e) => BeginInvoke(new Action(menu.Dispose));
             // The index is captured when the menu opens, and each action checks it again against
             // the current page count.
             menu.Items.Add("Rename", null, (s, e) => RenameHmiPage(index));
@@ -498,10 +500,10 @@ namespace Communications_tool
                         TriggerWordBtn(tag);
                         var oldColor = widget.BackColor;
                         widget.BackColor = Color.Yellow;
-                        // The delay's continuation runs off the UI thread, so the color restore is
-                        // marshalled with Invoke and skipped if the widget has been disposed
+                        // The delay's continuation is scheduled on the UI thread, so the color
+                        // restore runs there and is skipped if the widget has been disposed
                         // meanwhile.
-                        Task.Delay(150).ContinueWith(_ => widget.Invoke(() => { if (!widget.IsDisposed) widget.BackColor = oldColor; }));
+                        Task.Delay(150).ContinueWith(_ => { if (!widget.IsDisposed) widget.BackColor = oldColor; }, TaskScheduler.FromCurrentSynchronizationContext());
                     }
                     else if (tag.Type == "CodeBlock")
                     {

@@ -81,7 +81,7 @@ namespace Communications_tool
         {
             if (index < 0 || index >= hmiPages.Count) return;
             
-            Form dlg = new Form { Text = "Rename Page", Size = new Size(270, 110), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false };
+            using Form dlg = new Form { Text = "Rename Page", Size = new Size(270, 110), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false };
             TextBox txt = new TextBox { Text = hmiPages[index].btn.Text, Location = new Point(10, 12), Width = 230 };
             Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(85, 42), Width = 80 };
             
@@ -100,6 +100,7 @@ namespace Communications_tool
             if (index < 0 || index >= hmiPages.Count) return;
             
             ContextMenuStrip cms = new ContextMenuStrip();
+            cms.Closed += (s, e) => BeginInvoke(new Action(cms.Dispose));
             cms.Items.Add("Rename", null, (s, e) => RenameHmiPage(index));
             if (hmiPages.Count > 1) cms.Items.Add("Delete Page", null, (s, e) => DeleteHmiPage(index));
             cms.Show(btn, new Point(0, btn.Height));
@@ -277,10 +278,8 @@ private void HmiControl_MouseDown(object sender, MouseEventArgs e)
                 Color oldColor = topCtrl.BackColor;
                 topCtrl.BackColor = Color.Yellow;
                 Task.Delay(150).ContinueWith(_ => { 
-                    topCtrl.Invoke(new Action(() => { 
-                        if (!topCtrl.IsDisposed) topCtrl.BackColor = oldColor; 
-                    })); 
-                });
+                    if (!topCtrl.IsDisposed) topCtrl.BackColor = oldColor; 
+                }, TaskScheduler.FromCurrentSynchronizationContext());
             }
             else if (tag.Type == "CodeBlock")
             {
@@ -648,13 +647,13 @@ private void HmiControl_Click(object sender, EventArgs e)
                         t.LastTriggerTicks = DateTime.Now.Ticks;
                         TriggerWordBtn(t);
                         // Visual ON pulse on the target button itself
-                        if (c.InvokeRequired) {
+                        if (c.IsHandleCreated) {
                             c.Invoke(new Action(() => {
                                 Color oldColor = c.BackColor;
                                 c.BackColor = Color.Yellow;
                                 Task.Delay(150).ContinueWith(_ => { 
-                                    c.Invoke(new Action(() => { if (!c.IsDisposed) c.BackColor = oldColor; })); 
-                                });
+                                    if (!c.IsDisposed) c.BackColor = oldColor; 
+                                }, TaskScheduler.FromCurrentSynchronizationContext());
                             }));
                         }
                         break;

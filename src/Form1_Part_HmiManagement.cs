@@ -354,6 +354,7 @@ namespace Communications_tool
             }
 
             btnSave.Click += (s, ev) => {
+                if (tag.Type == "Word" && chkReadOnly != null && chkReadOnly.Checked && cbDir != null) cbDir.SelectedIndex = 0;
                 string newGrid = ""; if (tag.Type == "Word" && cbDir != null)
                 {
                     bool isRead = (cbDir.SelectedIndex == 1);
@@ -389,8 +390,6 @@ namespace Communications_tool
                 }
                 if (txtMain != null) tag.Text = txtMain.Text; if (txtWriteValue != null) tag.WriteValue = txtWriteValue.Text;
                 
-                if (tag.Type == "Word" && chkReadOnly != null && chkReadOnly.Checked && cbDir != null) cbDir.SelectedIndex = 0;
-
                 if (chkShowAddrAndText != null)
                 {
                     tag.ShowAddressAndText = chkShowAddrAndText.Checked;
@@ -409,7 +408,7 @@ namespace Communications_tool
 
             f.FormClosed += (s, ev) => { onTargetSelected = null; };
             tlp.Controls.Add(new Label { Height = 20 }); 
-            if (isCodeBlock) f.Show(this); else f.ShowDialog();
+            if (isCodeBlock) f.Show(this); else { f.ShowDialog(); f.Dispose(); }
         }
     }
 }

@@ -1082,7 +1082,7 @@ internal static class FrameMonitorDecoder
         return command switch
         {
             0x0401 => "일괄 읽기",
-            0x1001 => "일괄 읽기",
+            0x1001 => "원격 RUN",
             0x1401 => "일괄 쓰기",
             _ => $"알 수 없는 명령 0x{command:X4}"
         };

@@ -513,7 +513,8 @@ namespace Communications_tool
                 var token = Next();
                 if (token.Kind == TokenKind.Number)
                 {
-                    double.TryParse(token.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value);
+                    if (!double.TryParse(token.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
+                        throw new ScriptParseException($"Invalid number '{token.Text}'.", 0);
                     return new LiteralExpr(ScriptValue.FromNumber(value));
                 }
 

@@ -226,16 +226,15 @@ namespace Communications_tool
                 dgv.Rows[rowIdx].Tag = mode; dgv.Rows[rowIdx].DefaultCellStyle.BackColor = Color.LightCyan;
                 for (int i = 0; i < valCol; i++) dgv.Rows[rowIdx].Cells[i].Style.BackColor = Color.LightCyan;
 
+                // The current low-row text is reinterpreted using the new tag, with the partner's
+                // raw text as the high word.
+                UpdateDisplayedValue32(dgv, rowIdx, valCol);
+
                 // The partner's raw text is replaced by "---" only after nothing still reads it.
-                // UpdateDisplayedValue32 below then finds "---", which fails to parse, so the high
-                // word counts as 0.
                 dgv.Rows[rowIdx + 1].Tag = "LINKED"; dgv.Rows[rowIdx + 1].Cells[valCol].Value = "---";
                 dgv.Rows[rowIdx + 1].DefaultCellStyle.BackColor = Color.LightGray;
                 for (int i = 0; i < valCol; i++) dgv.Rows[rowIdx + 1].Cells[i].Style.BackColor = Color.LightGray;
                 dgv.Rows[rowIdx + 1].ReadOnly = true;
-
-                // The current low-row text is reinterpreted using the new tag.
-                UpdateDisplayedValue32(dgv, rowIdx, valCol);
             }
         }
 
@@ -396,6 +395,7 @@ namespace Communications_tool
                 }
                 catch
                 {
+                    modbusClient?.Close();
                     this.Invoke(new Action(() =>
                     {
                         btnModbusConnect.Enabled = true; lblModbusStatus.Text = "Error"; lblModbusStatus.ForeColor = Color.Red;
@@ -643,6 +643,8 @@ namespace Communications_tool
             catch (OperationCanceledException) when (sessionCts.IsCancellationRequested)
             {
                 // 취소는 정상 종료 경로이므로 사용자 오류로 변환하지 않는다.
+                // A client set up before the cancel and not yet committed is closed here.
+                if (!connectionCommitted) CloseEipClient(newClient, forwardOpenStarted, sessionRegistered);
             }
             catch (Exception ex)
             {

@@ -103,6 +103,8 @@ public sealed class RobotEipClient : IDisposable
             return sessionHandle;
 
         IPAddress = ipAddress;
+        // A client left by an earlier failed attempt is released before it is replaced.
+        tcpClient?.Dispose();
         tcpClient = new TcpClient { NoDelay = true };
 
         // Waits at most 3 seconds; a refused connection surfaces from Wait as an
@@ -115,6 +117,9 @@ public sealed class RobotEipClient : IDisposable
             localIPAddress = localEndPoint.Address;
 
         stream = tcpClient.GetStream();
+        // Replies are awaited as long as the connect at most, so a target that stays silent
+        // cannot block a command or the teardown forever.
+        stream.ReadTimeout = 3000;
 
         byte[] body = [1, 0, 0, 0];
         // Session 0 is sent because no handle exists yet; the reply carries the new one.

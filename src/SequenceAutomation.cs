@@ -425,8 +425,9 @@ internal sealed class SequenceRunner
         CancellationToken cancellationToken)
     {
         // The pulse inverts the current state and then puts it back. An address that reads ON
-        // pulses OFF and then ON, and one that reads OFF pulses ON and then OFF.
-        bool originalState = IsTrue(readAddress(address));
+        // pulses OFF and then ON, and one that reads OFF pulses ON and then OFF. A null reading
+        // counts as "0", as in Compare.
+        bool originalState = IsTrue(readAddress(address) ?? "0");
         writeAddress(address, originalState ? "OFF" : "ON");
         try
         {

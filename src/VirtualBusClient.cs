@@ -70,6 +70,10 @@ internal sealed class VirtualBusClient : IAsyncDisposable
         {
             var pairingToken = await GetPairingTokenAsync(endpoint, currentLifetime.Token).ConfigureAwait(false);
             await currentSocket.ConnectAsync(endpoint, currentLifetime.Token).ConfigureAwait(false);
+            // A socket and source left by a session whose peer closed are released before they
+            // are replaced.
+            socket?.Dispose();
+            lifetime?.Dispose();
             socket = currentSocket;
             lifetime = currentLifetime;
             // Must be set before the hello is sent, because SendJsonAsync drops payloads while
@@ -94,8 +98,15 @@ internal sealed class VirtualBusClient : IAsyncDisposable
         }
         catch
         {
-            // Cancelling first stops the receive loop if it was started; the socket and source are
-            // then released, and the original exception is rethrown.
+            // Fields that already took this socket and source are cleared, so a later StopAsync
+            // does not touch them. Cancelling first stops the receive loop if it was started; the
+            // socket and source are then released, and the original exception is rethrown.
+            if (ReferenceEquals(socket, currentSocket))
+            {
+                IsRunning = false;
+                socket = null;
+                lifetime = null;
+            }
             currentLifetime.Cancel();
             currentSocket.Abort();
             currentSocket.Dispose();

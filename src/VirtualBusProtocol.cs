@@ -73,6 +73,7 @@ internal static class VirtualBusProtocol
             foreach (var item in array.EnumerateArray())
             {
                 if (index >= words.Length) break;
+                if (item.ValueKind != JsonValueKind.Number) continue;
                 // Values outside 0 to 65535 that fit an int are wrapped to 16 bits: -1 becomes
                 // 65535, and 70000 becomes 4464.
                 if (item.TryGetUInt16(out var word))
@@ -83,8 +84,10 @@ internal static class VirtualBusProtocol
 
             if (root.TryGetProperty("mappedValues", out var mappedElement) && mappedElement.ValueKind == JsonValueKind.Object)
             {
+                // Values that are not numbers, such as a string or null, are skipped.
                 foreach (var property in mappedElement.EnumerateObject())
                 {
+                    if (property.Value.ValueKind != JsonValueKind.Number) continue;
                     if (property.Value.TryGetInt32(out var signed))
                         mappedValues[property.Name] = signed;
                     else if (property.Value.TryGetUInt16(out var unsigned))

@@ -76,6 +76,10 @@ public class DecoderTests
     }
 
     [Fact]
+    public void McRemoteRunIsNamedByItsCommand() => Assert.StartsWith("요청 · 원격 RUN ·",
+        Decode("MC", FrameDirection.Receive, "50 00 00 FF FF 03 00 0C 00 10 00 01 10 00 00 00 00 00 00 00 00").Summary);
+
+    [Fact]
     public void VirtualBusJsonListsItsProperties()
     {
         var entry = Decode("Virtual Bus", FrameDirection.Receive, """{"type":"outputSnapshot","words":[10,0],"mappedValues":{"OutW[32]":10}}""", "WebSocket JSON");

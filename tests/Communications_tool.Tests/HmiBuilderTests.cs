@@ -154,6 +154,7 @@ public class HmiBuilderTests
         Answer("BitField", "OK", seen);
         Ok(dialog);
         ((TextBox)Row(dialog, "Start Bit:")).Text = "In[512]";
+        Assert.Equal("In[512:0]", Row(dialog, "Preview:").Text);
         ((TextBox)Row(dialog, "Write Value:")).Text = "16";
         Answer("BitField", "OK", seen);
         Ok(dialog);
@@ -225,6 +226,11 @@ public class HmiBuilderTests
         read.Rows[0].Cells[2].Value = "4660";
         read.Rows[1].Cells[2].Value = "16256";
         Assert.Equal("4660", Shown());
+        // An exact id wins over an earlier row that holds the key as a word.
+        var ids = (read.Rows[0].Cells[1].Value, read.Rows[1].Cells[1].Value, tag.IdKey);
+        (read.Rows[0].Cells[1].Value, read.Rows[1].Cells[1].Value, tag.IdKey) = ("Speed (OutW[33])", "OutW[33]", "OutW[33]");
+        Assert.Equal("16256", Shown());
+        (read.Rows[0].Cells[1].Value, read.Rows[1].Cells[1].Value, tag.IdKey) = ids;
         Assert.Equal(Color.DarkGray, lamp.BackColor);
         tag.DisplayFormat = "Hex";
         Assert.Equal("0x1234", Shown());
@@ -284,6 +290,16 @@ public class HmiBuilderTests
         Ok(dialog);
         Assert.StartsWith("Script Error L2", seen.Single());
         Assert.True(dialog.Visible);
+
+        // Scrolled down, the gutter starts at the first visible line.
+        editor.Text = string.Join("\r\n", Enumerable.Repeat("# note", 60));
+        editor.Select(editor.TextLength, 0);
+        editor.ScrollToCaret();
+        var gutter = Ui.All<Label>(editor.Parent).Single();
+        int First() => editor.GetLineFromCharIndex(editor.GetCharIndexFromPosition(Point.Empty)) + 1;
+        Assert.True(Ui.PumpUntil(() => First() > 1 && gutter.Text.StartsWith(First() + Environment.NewLine)), gutter.Text);
+        editor.Select(0, 0);
+        editor.ScrollToCaret();
 
         editor.Text = "If Out[512] == OFF\r\n    In[513] = ON;\r\n    Delay T[5];\r\nEndIf;";
         Assert.True(Ui.PumpUntil(() => status.Text.EndsWith("Script OK")));

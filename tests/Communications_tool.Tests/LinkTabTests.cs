@@ -55,6 +55,11 @@ public class LinkTabTests
             Assert.Equal("0 or 1 only.", ClosingMessageBox(() => Assert.False(TypeIntoCell(writeCoils, 0, "2"))));
             Assert.Equal("Valid Number (0~65535) required.", ClosingMessageBox(() => Assert.False(TypeIntoCell(writeRegs, 0, "65536"))));
             Assert.True(TypeIntoCell(writeRegs, 1, "65535"));
+            // Switched to Int32, a row pair keeps both words: low 4464 and high 1 give 70000.
+            Assert.True(TypeIntoCell(writeRegs, 4, "4464"));
+            Assert.True(TypeIntoCell(writeRegs, 5, "1"));
+            SwitchRow(writeRegs, 4, "Mode: Int32 (32-bit)");
+            Assert.Equal(("70000", "---"), (Value(writeRegs, 4), Value(writeRegs, 5)));
 
             Ui.Field<TextBox>(form, "txtModbusIp").Text = "127.0.0.1";
             Ui.Field<Button>(form, "btnModbusConnect").PerformClick();
@@ -210,11 +215,16 @@ public class LinkTabTests
             Assert.True(Ui.PumpUntil(() => project.Text == "OLP: StandIn Robot  Model: DeviceStandIn  Labels: 10"), project.Text);
             Assert.Equal(10, Ui.Field<DataGridView>(form, "dgvVirtualBusLabels").Rows.Count);
             Assert.Equal(4, Ui.Field<DataGridView>(form, "dgvVirtualBusRemoteMapping").Rows.Count);
+            // The toolbar sits above the label grid, not over it.
+            var labels = Ui.Field<DataGridView>(form, "dgvVirtualBusLabels");
+            Assert.True(labels.RectangleToScreen(labels.ClientRectangle).Top >= open.Parent.RectangleToScreen(open.Parent.ClientRectangle).Bottom);
 
             var write = Ui.Field<DataGridView>(form, "dgvVirtualBusOutput");
             var read = Ui.Field<DataGridView>(form, "dgvVirtualBusInput");
             Assert.True(TypeIntoCell(write, 0, "321"));
             Assert.True(Ui.PumpUntil(() => Value(read, 0) == "321"), Value(read, 0));
+            Assert.True(TypeIntoCell(write, 1, "55"));
+            Assert.StartsWith("TX: InW[33]=55 ", Ui.Field<Label>(form, "lblVirtualBusLastTx").Text);
             MonitorShows(form, "WebSocket · inputSnapshot", "WebSocket · outputSnapshot");
 
             // "Speed" is InW[32], the first word of the write grid; the OLP loops it back to OutW[32].
@@ -230,8 +240,40 @@ public class LinkTabTests
             Assert.True(Ui.PumpUntil(() => Value(write, 0) == "1235", 2000), Value(write, 0));
             Assert.True(Ui.PumpUntil(() => Value(write, 0) == "1234", 2000), Value(write, 0));
 
+            // A hello whose start entry is unmapped leaves Start off, and an entry with a
+            // fractional field is skipped.
+            using (var hello = System.Text.Json.JsonDocument.Parse("{\"robotName\":\"R2\",\"remoteIoMapping\":["
+                + "{\"ioType\":0,\"memAddr\":0,\"length\":1,\"address\":\"In[512]\",\"command\":\"start\",\"mapped\":false},"
+                + "{\"ioType\":0,\"memAddr\":1.5,\"length\":1,\"address\":\"In[513]\",\"command\":\"stop\"},"
+                + "{\"ioType\":0,\"memAddr\":2,\"length\":1,\"address\":\"In[514]\",\"command\":\"reset\"}]}"))
+                typeof(Form1).GetMethod("HandleVirtualBusHello", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, new object[] { hello.RootElement.Clone() });
+            Assert.True(Ui.PumpUntil(() => status.Text == "OLP: R2"), status.Text);
+            Assert.Equal(2, Ui.Field<DataGridView>(form, "dgvVirtualBusRemoteMapping").Rows.Count);
+            Assert.Equal((false, true), (Ui.Field<Button>(form, "btnVirtualBusRemoteStart").Enabled, Ui.Field<Button>(form, "btnVirtualBusRemoteReset").Enabled));
+
             open.PerformClick();
             Assert.True(Ui.PumpUntil(() => status.Text == "Disconnected" && open.Text == "Connect"), status.Text);
+        });
+    }
+
+    [Fact]
+    public void EipDisconnectDuringTheConnectUnregistersTheNewSession()
+    {
+        using var asked = new ManualResetEventSlim();
+        using var answer = new ManualResetEventSlim();
+        // The tab probes the port once, then registers; the target answers after Disconnect.
+        var target = StandInLinkTests.SilentEipTarget(1, asked, answer);
+        WithForm(form =>
+        {
+            SelectTab(form, "EtherNet/IP");
+            Ui.Field<TextBox>(form, "txtEipIp").Text = "127.0.0.1";
+            var connect = Ui.Field<Button>(form, "btnEipConnect");
+            connect.PerformClick();
+            Assert.True(Ui.PumpUntil(() => asked.IsSet), Ui.Field<Label>(form, "lblEipStatus").Text);
+            connect.PerformClick();
+            answer.Set();
+            Assert.True(Ui.PumpUntil(() => target.IsCompleted, 15000));
+            Assert.Equal(0x66, target.Result);
         });
     }
 

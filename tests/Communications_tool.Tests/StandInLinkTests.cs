@@ -3,6 +3,7 @@
  * Form1 sets them up: Modbus through ModbusTcpCaptureResource over the NModbus replacement,
  * EtherNet/IP through RobotEipClient, and the virtual bus through VirtualBusClient.
  */
+using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using NModbus;
@@ -96,6 +97,51 @@ public class StandInLinkTests
     }
 
     [Fact]
+    public async Task EipTeardownEndsWhenTheTargetNeverReplies()
+    {
+        using var asked = new ManualResetEventSlim();
+        using var answer = new ManualResetEventSlim(true);
+        var target = SilentEipTarget(0, asked, answer);
+        var client = new RobotEipClient { IPAddress = "127.0.0.1" };
+        Assert.Equal(1u, client.RegisterSession("127.0.0.1"));
+        Task close = Task.Run(client.Dispose);
+        Assert.Same(close, await Task.WhenAny(close, Task.Delay(8000)));
+        Assert.Equal(0x66, await target);
+    }
+
+    /// <summary>
+    /// An EtherNet/IP target on loopback that lets the first bare connects go, answers
+    /// RegisterSession with session 1 once answer is set, then reads on without replying until the
+    /// client closes. The result is the command code of the first request after registering.
+    /// </summary>
+    internal static Task<int> SilentEipTarget(int probes, ManualResetEventSlim asked, ManualResetEventSlim answer)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 44818);
+        listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        listener.Start();
+        return Task.Run(() =>
+        {
+            try
+            {
+                for (int i = 0; i < probes; i++) listener.AcceptTcpClient().Dispose();
+                using var session = listener.AcceptTcpClient();
+                var stream = session.GetStream();
+                stream.ReadTimeout = 10000;
+                var frame = new byte[28];
+                for (int got = 0; got < frame.Length;) got += stream.Read(frame, got, frame.Length - got);
+                asked.Set();
+                answer.Wait(10000);
+                frame[4] = 1;
+                stream.Write(frame, 0, frame.Length);
+                int command = stream.Read(frame, 0, frame.Length) > 0 ? BitConverter.ToUInt16(frame, 0) : -1;
+                while (stream.Read(frame, 0, frame.Length) > 0) { }
+                return command;
+            }
+            finally { listener.Stop(); }
+        });
+    }
+
+    [Fact]
     public async Task VirtualBusGetsTheOlpHelloAndItsInputWordsBackAsOutputs()
     {
         using var standIn = StandIn.Start("virtualbus");
@@ -127,5 +173,15 @@ public class StandInLinkTests
         {
             await client.DisposeAsync();
         }
+    }
+
+    [Fact]
+    public void VirtualBusSnapshotSkipsWordsAndValuesThatAreNotNumbers()
+    {
+        Assert.True(VirtualBusProtocol.TryReadWordSnapshot(
+            "{\"type\":\"outputSnapshot\",\"words\":[1,\"x\",true,null,2],\"mappedValues\":{\"OutW[168]\":\"x\",\"Out[512]\":null,\"OutW[169]\":3}}",
+            out ushort[] words, out var mapped));
+        Assert.Equal(new ushort[] { 1, 2, 0 }, words.Take(3));
+        Assert.Equal(new[] { "OutW[169]" }, mapped.Keys);
     }
 }
