@@ -21,7 +21,7 @@ namespace Communications_tool
 {
     public partial class Form1 : Form
     {
-        // Filled once in InitHmiBuilderTab, after every grid exists. SourceGenerator.cs reads this
+        // Filled once in InitHmiBuilderTab, after every grid exists. ScriptGlobals.cs reads this
         // field by reflection, so it stays a non-public instance field of exactly this type.
         private Dictionary<string, DataGridView> hmiGridMap = new Dictionary<string, DataGridView>();
 
