@@ -199,7 +199,7 @@ internal static class SequenceCodeGenerator
         }
 
         // A null definition reaches this path and produces only "If TRUE" followed by "EndIf;".
-        return GenerateLegacySequentialSequence(definition!);
+        return GenerateSequentialSequence(definition!);
     }
 
     /// <summary>
@@ -231,7 +231,7 @@ internal static class SequenceCodeGenerator
     /// Wraps all steps in an always-true block so that they run in list order. Each step becomes
     /// one or more script lines.
     /// </summary>
-    private static string GenerateLegacySequentialSequence(SequenceDefinition definition)
+    private static string GenerateSequentialSequence(SequenceDefinition definition)
     {
         StringBuilder builder = new();
         builder.AppendLine("If TRUE");
