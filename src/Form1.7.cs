@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using System.Drawing;
-using EEIP;
 using System.Net;
 using System.Net.Sockets; 
 using System.Threading;

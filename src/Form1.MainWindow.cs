@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Net.Sockets;
 using System.Text;
-using EEIP;
 using NModbus;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;

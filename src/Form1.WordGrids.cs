@@ -8,7 +8,6 @@
  * and the next word row. Address helpers convert between bit (In[n]), byte (InB[n]) and word
  * (InW[n]) forms at 16 bits per word, 8 per byte and 2 bytes per word.
  */
-using EEIP;
 using NModbus;
 using System;
 using System.Drawing;

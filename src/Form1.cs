@@ -13,7 +13,6 @@ using System.Text;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using EEIP;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;

@@ -1,8 +1,7 @@
 /*
  * Stand-in for the EEIP package, which no registry reachable here serves. RobotEipClient does its own
  * EtherNet/IP work and takes only these enums from it; their numbers are packed into the CIP
- * connection parameters. The namespaces EEIP, EEIP.GeneralResources and DgvTransparent are only
- * imported by the program and hold nothing.
+ * connection parameters.
  */
 namespace Sres.Net.EEIP
 {
@@ -11,19 +10,4 @@ namespace Sres.Net.EEIP
     public enum Priority : byte { Low = 0, High = 1, Scheduled = 2, Urgent = 3 }
 
     public enum RealTimeFormat : byte { Modeless = 0, ZeroLength = 1, Heartbeat = 2, Header32Bit = 3 }
-}
-
-namespace EEIP
-{
-    internal static class NamespaceMarker { }
-}
-
-namespace EEIP.GeneralResources
-{
-    internal static class NamespaceMarker { }
-}
-
-namespace DgvTransparent
-{
-    internal static class NamespaceMarker { }
 }
