@@ -129,8 +129,7 @@ internal sealed class VirtualBusClient : IAsyncDisposable
             : Uri.UriSchemeHttp;
         var tokenUri = new UriBuilder(httpScheme, websocketEndpoint.Host, websocketEndpoint.Port, "/api/virtualbus-token").Uri;
         using var request = new HttpRequestMessage(HttpMethod.Get, tokenUri);
-        var httpOrigin = tokenUri.Scheme;
-        var expectedOrigin = $"{httpOrigin}://{websocketEndpoint.Host}:{websocketEndpoint.Port}";
+        var expectedOrigin = $"{tokenUri.Scheme}://{websocketEndpoint.Host}:{websocketEndpoint.Port}";
         request.Headers.TryAddWithoutValidation("Origin", expectedOrigin);
         request.Headers.TryAddWithoutValidation("Referer", expectedOrigin + "/");
 
