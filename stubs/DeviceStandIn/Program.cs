@@ -3,7 +3,7 @@
  * that every tab can run here. It plays the robot controller (Modbus TCP slave, EtherNet/IP adapter
  * with Class 1 I/O, MC protocol 3E binary client of the PC's MC server), the virtual bus broker with
  * its OLP peer, and an echo peer for the TCP/IP Socket tab. It is not a rebuild of any of them: it
- * plays only the exchange the tester makes (shared/notes/links.md section 3), and every answer is
+ * plays only the exchange the tester makes, and every answer is
  * computed from what the PC sent.
  *
  * Usage: mono DeviceStandIn.exe MODE [options] [MODE [options] ...]; `all` runs every mode with

@@ -3,7 +3,7 @@
  * on one port. `GET /api/virtualbus-token` hands out a pairing token; any other request that asks
  * for a WebSocket upgrade (RFC 6455, written here over the raw stream) becomes a session that takes
  * the master's hello and ready, answers with an OLP hello and a bus status, and then sends output
- * snapshots that loop the master's last input snapshot back (shared/notes/links.md section 3.5).
+ * snapshots that loop the master's last input snapshot back.
  */
 using System.Net.Sockets;
 using System.Security.Cryptography;
