@@ -414,7 +414,7 @@ namespace Communications_tool
             grid.Controls.Add(grpOut, 1, 0);
         }
 
-        private void InitVirtualBusTab()
+        private void InitVirtualBusInputBitTab()
         {
             TabPage page = new TabPage("Virtual Bus");
             tabControl.TabPages.Add(page);
