@@ -20,7 +20,7 @@ namespace Communications_tool
         /// remote IO mapping and raw word grids. tabControl must already exist; the null-forgiving access throws if it
         /// does not.
         /// </summary>
-        private void InitVirtualBusTabV28Legacy()
+        private void InitVirtualBusTab()
         {
             var page = new TabPage("Virtual Bus");
             tabControl!.TabPages.Add(page);

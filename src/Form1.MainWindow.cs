@@ -234,7 +234,7 @@ namespace Communications_tool
             InitEtherNetIPTab();
             InitMcProtocolTab();
             InitSocketTab();
-            InitVirtualBusTabV28Legacy();
+            InitVirtualBusTab();
             InitHmiBuilderTab();
         }
 
