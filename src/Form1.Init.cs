@@ -110,7 +110,7 @@ namespace Communications_tool
         /// the same pair of 128-word OutW/InW grids. It reuses the fields from the fuller builder,
         /// so the shared click and cell handlers work with either layout.
         /// </summary>
-        private void InitVirtualBusTabV28()
+        private void InitMinimalVirtualBusTab()
         {
             var page = new TabPage("Virtual Bus");
             tabControl!.TabPages.Add(page);
