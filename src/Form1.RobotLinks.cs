@@ -618,7 +618,7 @@ namespace Communications_tool
                         throw new OperationCanceledException(sessionCts.Token);
                     }
 
-                    eeipClient = newClient;
+                    eipClient = newClient;
                     isEipConnecting = false;
                     isEipConnected = true;
                     // The version is captured under the same lock, so the loop can detect later
@@ -665,7 +665,7 @@ namespace Communications_tool
                         isEipConnecting = false;
                         isEipConnected = false;
                         eipCts = null;
-                        eeipClient = null;
+                        eipClient = null;
                         eipConnectionVersion++;
                     }
                 }

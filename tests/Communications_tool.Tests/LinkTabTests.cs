@@ -301,7 +301,7 @@ public class LinkTabTests
             Assert.True(Ui.PumpUntil(() => form.IsDisposed, 5000));
             Assert.False(Ui.Field<bool>(form, "isModbusConnected") || modbus.Connected);
             Assert.False(Ui.Field<bool>(form, "isEipConnected"));
-            Assert.Null(Ui.Field<RobotEipClient?>(form, "eeipClient"));
+            Assert.Null(Ui.Field<RobotEipClient?>(form, "eipClient"));
             Assert.Null(Ui.Field<System.Net.Sockets.TcpClient?>(form, "socketClient"));
             Assert.Null(Ui.Field<VirtualBusClient?>(form, "virtualBusClient"));
             Assert.False(Ui.Field<bool>(form, "isVirtualBusOpen"));
