@@ -161,31 +161,31 @@ public partial class Form1 : Form
         tblModbus.BringToFront();
 
         GroupBox gbReadCoil = new GroupBox { Text = "3. Read Coils (FC02)", Dock = DockStyle.Fill };
-        dgvMbT3_ReadCoil = CreateModbusGrid("Read Value", true);
-        InitModbusRows(dgvMbT3_ReadCoil, 512, 208, "Out", 0, "0");
-        gbReadCoil.Controls.Add(dgvMbT3_ReadCoil);
+        dgvMbReadCoil = CreateModbusGrid("Read Value", true);
+        InitModbusRows(dgvMbReadCoil, 512, 208, "Out", 0, "0");
+        gbReadCoil.Controls.Add(dgvMbReadCoil);
         tblModbus.Controls.Add(gbReadCoil, 0, 0);
 
         GroupBox gbReadReg = new GroupBox { Text = "4. Read Regs (FC04)", Dock = DockStyle.Fill };
-        dgvMbT4_ReadReg = CreateModbusGrid("Read Value", true);
-        AddInPlace32BitMenu(dgvMbT4_ReadReg);
-        InitModbusRows(dgvMbT4_ReadReg, 45, 115, "OutW", 2048, "0");
-        gbReadReg.Controls.Add(dgvMbT4_ReadReg);
+        dgvMbReadReg = CreateModbusGrid("Read Value", true);
+        AddInPlace32BitMenu(dgvMbReadReg);
+        InitModbusRows(dgvMbReadReg, 45, 115, "OutW", 2048, "0");
+        gbReadReg.Controls.Add(dgvMbReadReg);
         tblModbus.Controls.Add(gbReadReg, 0, 1);
 
         GroupBox gbWriteCoil = new GroupBox { Text = "1. Write Coils (FC15)", Dock = DockStyle.Fill };
-        dgvMbT1_WriteCoil = CreateModbusGrid("Write (0/1)", false);
-        dgvMbT1_WriteCoil.CellValidating += new DataGridViewCellValidatingEventHandler(DgvCoil_CellValidating);
-        InitModbusRows(dgvMbT1_WriteCoil, 512, 208, "In", 4096, "0");
-        gbWriteCoil.Controls.Add(dgvMbT1_WriteCoil);
+        dgvMbWriteCoil = CreateModbusGrid("Write (0/1)", false);
+        dgvMbWriteCoil.CellValidating += new DataGridViewCellValidatingEventHandler(DgvCoil_CellValidating);
+        InitModbusRows(dgvMbWriteCoil, 512, 208, "In", 4096, "0");
+        gbWriteCoil.Controls.Add(dgvMbWriteCoil);
         tblModbus.Controls.Add(gbWriteCoil, 1, 0);
 
         GroupBox gbWriteReg = new GroupBox { Text = "2. Write Regs (FC16)", Dock = DockStyle.Fill };
-        dgvMbT2_WriteReg = CreateModbusGrid("Write (Dec)", false);
-        dgvMbT2_WriteReg.CellValidating += new DataGridViewCellValidatingEventHandler(DgvNumber_CellValidating);
-        AddInPlace32BitMenu(dgvMbT2_WriteReg);
-        InitModbusRows(dgvMbT2_WriteReg, 45, 115, "InW", 34800, "0");
-        gbWriteReg.Controls.Add(dgvMbT2_WriteReg);
+        dgvMbWriteReg = CreateModbusGrid("Write (Dec)", false);
+        dgvMbWriteReg.CellValidating += new DataGridViewCellValidatingEventHandler(DgvNumber_CellValidating);
+        AddInPlace32BitMenu(dgvMbWriteReg);
+        InitModbusRows(dgvMbWriteReg, 45, 115, "InW", 34800, "0");
+        gbWriteReg.Controls.Add(dgvMbWriteReg);
         tblModbus.Controls.Add(gbWriteReg, 1, 1);
     }
 

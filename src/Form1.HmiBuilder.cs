@@ -116,10 +116,10 @@ namespace Communications_tool
 
             // Insertion order matters: on a tie ResolveGrid keeps the grid met first, so the order
             // follows the tabs.
-            hmiGridMap["[Modbus] Read Coils"] = dgvMbT3_ReadCoil;
-            hmiGridMap["[Modbus] Read Regs"] = dgvMbT4_ReadReg;
-            hmiGridMap["[Modbus] Write Coils"] = dgvMbT1_WriteCoil;
-            hmiGridMap["[Modbus] Write Regs"] = dgvMbT2_WriteReg;
+            hmiGridMap["[Modbus] Read Coils"] = dgvMbReadCoil;
+            hmiGridMap["[Modbus] Read Regs"] = dgvMbReadReg;
+            hmiGridMap["[Modbus] Write Coils"] = dgvMbWriteCoil;
+            hmiGridMap["[Modbus] Write Regs"] = dgvMbWriteReg;
             hmiGridMap["[EIP] Read (OutW)"] = dgvEipInput;
             hmiGridMap["[EIP] Write (InW)"] = dgvEipOutput;
             hmiGridMap["[MC] Read (D)"] = dgvMcRead;

@@ -340,33 +340,33 @@ namespace Communications_tool
             GroupBox grpMb3 = new GroupBox { Text = "3. Read Coils (FC02)", Dock = DockStyle.Fill };
             // Read grids are created with the read-only flag set and get no validator; only the
             // editable write grids below get CellValidating handlers.
-            dgvMbT3_ReadCoil = CreateModbusGrid("Read Value", true);
-            InitModbusRows(dgvMbT3_ReadCoil, 512, 208, "Out", 0, "0");
-            grpMb3.Controls.Add(dgvMbT3_ReadCoil);
+            dgvMbReadCoil = CreateModbusGrid("Read Value", true);
+            InitModbusRows(dgvMbReadCoil, 512, 208, "Out", 0, "0");
+            grpMb3.Controls.Add(dgvMbReadCoil);
             grid.Controls.Add(grpMb3, 0, 0);
 
             GroupBox grpMb4 = new GroupBox { Text = "4. Read Regs (FC04)", Dock = DockStyle.Fill };
-            dgvMbT4_ReadReg = CreateModbusGrid("Read Value", true);
+            dgvMbReadReg = CreateModbusGrid("Read Value", true);
             // The 32-bit menu is attached only to register grids and never to coil grids.
-            AddInPlace32BitMenu(dgvMbT4_ReadReg);
-            InitModbusRows(dgvMbT4_ReadReg, 45, 115, "OutW", 2048, "0");
-            grpMb4.Controls.Add(dgvMbT4_ReadReg);
+            AddInPlace32BitMenu(dgvMbReadReg);
+            InitModbusRows(dgvMbReadReg, 45, 115, "OutW", 2048, "0");
+            grpMb4.Controls.Add(dgvMbReadReg);
             grid.Controls.Add(grpMb4, 0, 1);
 
             GroupBox grpMb1 = new GroupBox { Text = "1. Write Coils (FC15)", Dock = DockStyle.Fill };
-            dgvMbT1_WriteCoil = CreateModbusGrid("Write (0/1)", false);
+            dgvMbWriteCoil = CreateModbusGrid("Write (0/1)", false);
             // Coil writes get a separate validator from register writes.
-            dgvMbT1_WriteCoil.CellValidating += DgvCoil_CellValidating;
-            InitModbusRows(dgvMbT1_WriteCoil, 512, 208, "In", 4096, "0");
-            grpMb1.Controls.Add(dgvMbT1_WriteCoil);
+            dgvMbWriteCoil.CellValidating += DgvCoil_CellValidating;
+            InitModbusRows(dgvMbWriteCoil, 512, 208, "In", 4096, "0");
+            grpMb1.Controls.Add(dgvMbWriteCoil);
             grid.Controls.Add(grpMb1, 1, 0);
 
             GroupBox grpMb2 = new GroupBox { Text = "2. Write Regs (FC16)", Dock = DockStyle.Fill };
-            dgvMbT2_WriteReg = CreateModbusGrid("Write (Dec)", false);
-            dgvMbT2_WriteReg.CellValidating += DgvNumber_CellValidating;
-            AddInPlace32BitMenu(dgvMbT2_WriteReg);
-            InitModbusRows(dgvMbT2_WriteReg, 45, 115, "InW", 34800, "0");
-            grpMb2.Controls.Add(dgvMbT2_WriteReg);
+            dgvMbWriteReg = CreateModbusGrid("Write (Dec)", false);
+            dgvMbWriteReg.CellValidating += DgvNumber_CellValidating;
+            AddInPlace32BitMenu(dgvMbWriteReg);
+            InitModbusRows(dgvMbWriteReg, 45, 115, "InW", 34800, "0");
+            grpMb2.Controls.Add(dgvMbWriteReg);
             grid.Controls.Add(grpMb2, 1, 1);
         }
 

@@ -425,13 +425,13 @@ namespace Communications_tool
                     bool[] wCoils = new bool[t1_C];
                     // Grid cells are read on the UI thread and copied into a plain array, which is
                     // then sent off the UI thread. Only "1" or "true" count as set.
-                    this.Invoke(new Action(() => { for (int i = 0; i < t1_C; i++) { string? val = dgvMbT1_WriteCoil.Rows[i].Cells[2].Value?.ToString(); wCoils[i] = (val == "1" || val?.ToLower() == "true"); } }));
+                    this.Invoke(new Action(() => { for (int i = 0; i < t1_C; i++) { string? val = dgvMbWriteCoil.Rows[i].Cells[2].Value?.ToString(); wCoils[i] = (val == "1" || val?.ToLower() == "true"); } }));
                     await modbusMaster!.WriteMultipleCoilsAsync(1, t1_S, wCoils);
                     ushort[] wRegs = new ushort[t2_C];
                     this.Invoke(new Action(() => {
                         for (int i = 0; i < t2_C; i++)
                         {
-                            DataGridViewRow row = dgvMbT2_WriteReg.Rows[i];
+                            DataGridViewRow row = dgvMbWriteReg.Rows[i];
                             string? tag = row.Tag?.ToString();
                             string? val = row.Cells[2].Value?.ToString();
 
@@ -468,12 +468,12 @@ namespace Communications_tool
                     // Every request goes to unit id 1. The write-then-read order gives each cycle
                     // a fresh echo of the inputs.
                     bool[] rCoils = await modbusMaster!.ReadInputsAsync(1, t3_S, t3_C);
-                    this.Invoke(new Action(() => { for (int i = 0; i < rCoils.Length; i++) { dgvMbT3_ReadCoil.Rows[i].Cells[2].Value = rCoils[i] ? "1" : "0"; dgvMbT3_ReadCoil.Rows[i].Cells[2].Style.BackColor = rCoils[i] ? Color.LightGreen : Color.White; } }));
+                    this.Invoke(new Action(() => { for (int i = 0; i < rCoils.Length; i++) { dgvMbReadCoil.Rows[i].Cells[2].Value = rCoils[i] ? "1" : "0"; dgvMbReadCoil.Rows[i].Cells[2].Style.BackColor = rCoils[i] ? Color.LightGreen : Color.White; } }));
                     ushort[] rRegs = await modbusMaster!.ReadInputRegistersAsync(1, t4_S, t4_C);
                     this.Invoke(new Action(() => {
                         for (int i = 0; i < rRegs.Length; i++)
                         {
-                            DataGridViewRow row = dgvMbT4_ReadReg.Rows[i];
+                            DataGridViewRow row = dgvMbReadReg.Rows[i];
                             string? tag = row.Tag?.ToString();
 
                             // The row below a 32-bit pair shows "---" instead of its raw high

@@ -22,10 +22,10 @@ public class LinkTabTests
             connect.PerformClick();
             Assert.True(Ui.PumpUntil(() => status.Text == "Connected" && connect.Text == "Disconnect"), status.Text);
 
-            var writeCoils = Ui.Field<DataGridView>(form, "dgvMbT1_WriteCoil");
-            var writeRegs = Ui.Field<DataGridView>(form, "dgvMbT2_WriteReg");
-            var readCoils = Ui.Field<DataGridView>(form, "dgvMbT3_ReadCoil");
-            var readRegs = Ui.Field<DataGridView>(form, "dgvMbT4_ReadReg");
+            var writeCoils = Ui.Field<DataGridView>(form, "dgvMbWriteCoil");
+            var writeRegs = Ui.Field<DataGridView>(form, "dgvMbWriteReg");
+            var readCoils = Ui.Field<DataGridView>(form, "dgvMbReadCoil");
+            var readRegs = Ui.Field<DataGridView>(form, "dgvMbReadReg");
             Assert.True(TypeIntoCell(writeCoils, 3, "1"));
             Assert.True(TypeIntoCell(writeRegs, 0, "1234"));
             SwitchRow(writeRegs, 2, "Mode: Int32 (32-bit)");
@@ -50,8 +50,8 @@ public class LinkTabTests
     {
         WithForm(form =>
         {
-            var writeCoils = Ui.Field<DataGridView>(form, "dgvMbT1_WriteCoil");
-            var writeRegs = Ui.Field<DataGridView>(form, "dgvMbT2_WriteReg");
+            var writeCoils = Ui.Field<DataGridView>(form, "dgvMbWriteCoil");
+            var writeRegs = Ui.Field<DataGridView>(form, "dgvMbWriteReg");
             Assert.Equal("0 or 1 only.", ClosingMessageBox(() => Assert.False(TypeIntoCell(writeCoils, 0, "2"))));
             Assert.Equal("Valid Number (0~65535) required.", ClosingMessageBox(() => Assert.False(TypeIntoCell(writeRegs, 0, "65536"))));
             Assert.True(TypeIntoCell(writeRegs, 1, "65535"));
