@@ -337,37 +337,37 @@ namespace Communications_tool
             // front makes it dock last, so it takes only the space left below the toolbar.
             grid.BringToFront();
 
-            GroupBox grpMb3 = new GroupBox { Text = "3. Read Coils (FC02)", Dock = DockStyle.Fill };
+            GroupBox grpReadCoil = new GroupBox { Text = "3. Read Coils (FC02)", Dock = DockStyle.Fill };
             // Read grids are created with the read-only flag set and get no validator; only the
             // editable write grids below get CellValidating handlers.
             dgvMbReadCoil = CreateModbusGrid("Read Value", true);
             InitModbusRows(dgvMbReadCoil, 512, 208, "Out", 0, "0");
-            grpMb3.Controls.Add(dgvMbReadCoil);
-            grid.Controls.Add(grpMb3, 0, 0);
+            grpReadCoil.Controls.Add(dgvMbReadCoil);
+            grid.Controls.Add(grpReadCoil, 0, 0);
 
-            GroupBox grpMb4 = new GroupBox { Text = "4. Read Regs (FC04)", Dock = DockStyle.Fill };
+            GroupBox grpReadReg = new GroupBox { Text = "4. Read Regs (FC04)", Dock = DockStyle.Fill };
             dgvMbReadReg = CreateModbusGrid("Read Value", true);
             // The 32-bit menu is attached only to register grids and never to coil grids.
             AddInPlace32BitMenu(dgvMbReadReg);
             InitModbusRows(dgvMbReadReg, 45, 115, "OutW", 2048, "0");
-            grpMb4.Controls.Add(dgvMbReadReg);
-            grid.Controls.Add(grpMb4, 0, 1);
+            grpReadReg.Controls.Add(dgvMbReadReg);
+            grid.Controls.Add(grpReadReg, 0, 1);
 
-            GroupBox grpMb1 = new GroupBox { Text = "1. Write Coils (FC15)", Dock = DockStyle.Fill };
+            GroupBox grpWriteCoil = new GroupBox { Text = "1. Write Coils (FC15)", Dock = DockStyle.Fill };
             dgvMbWriteCoil = CreateModbusGrid("Write (0/1)", false);
             // Coil writes get a separate validator from register writes.
             dgvMbWriteCoil.CellValidating += DgvCoil_CellValidating;
             InitModbusRows(dgvMbWriteCoil, 512, 208, "In", 4096, "0");
-            grpMb1.Controls.Add(dgvMbWriteCoil);
-            grid.Controls.Add(grpMb1, 1, 0);
+            grpWriteCoil.Controls.Add(dgvMbWriteCoil);
+            grid.Controls.Add(grpWriteCoil, 1, 0);
 
-            GroupBox grpMb2 = new GroupBox { Text = "2. Write Regs (FC16)", Dock = DockStyle.Fill };
+            GroupBox grpWriteReg = new GroupBox { Text = "2. Write Regs (FC16)", Dock = DockStyle.Fill };
             dgvMbWriteReg = CreateModbusGrid("Write (Dec)", false);
             dgvMbWriteReg.CellValidating += DgvNumber_CellValidating;
             AddInPlace32BitMenu(dgvMbWriteReg);
             InitModbusRows(dgvMbWriteReg, 45, 115, "InW", 34800, "0");
-            grpMb2.Controls.Add(dgvMbWriteReg);
-            grid.Controls.Add(grpMb2, 1, 1);
+            grpWriteReg.Controls.Add(dgvMbWriteReg);
+            grid.Controls.Add(grpWriteReg, 1, 1);
         }
 
         private void InitEtherNetIPTab()
