@@ -406,30 +406,30 @@ namespace Communications_tool
 
         private async Task ModbusCommunicationLoop(CancellationToken token)
         {
-            // Start addresses and counts of the four blocks: t1 write coils, t2 write registers,
-            // t3 read inputs, t4 read input registers. Each grid must have at least that many
+            // Start addresses and counts of the four blocks: write coils, write registers,
+            // read inputs, read input registers. Each grid must have at least that many
             // rows, because rows are indexed from 0.
-            ushort t1_S = 4096;
-            ushort t1_C = 208;
-            ushort t2_S = 34800;
-            ushort t2_C = 115;
-            ushort t3_S = 0;
-            ushort t3_C = 208;
-            ushort t4_S = 2048;
-            ushort t4_C = 115;
+            ushort writeCoilStart = 4096;
+            ushort writeCoilCount = 208;
+            ushort writeRegStart = 34800;
+            ushort writeRegCount = 115;
+            ushort readCoilStart = 0;
+            ushort readCoilCount = 208;
+            ushort readRegStart = 2048;
+            ushort readRegCount = 115;
 
             while (!token.IsCancellationRequested && isModbusConnected)
             {
                 try
                 {
-                    bool[] wCoils = new bool[t1_C];
+                    bool[] wCoils = new bool[writeCoilCount];
                     // Grid cells are read on the UI thread and copied into a plain array, which is
                     // then sent off the UI thread. Only "1" or "true" count as set.
-                    this.Invoke(new Action(() => { for (int i = 0; i < t1_C; i++) { string? val = dgvMbWriteCoil.Rows[i].Cells[2].Value?.ToString(); wCoils[i] = (val == "1" || val?.ToLower() == "true"); } }));
-                    await modbusMaster!.WriteMultipleCoilsAsync(1, t1_S, wCoils);
-                    ushort[] wRegs = new ushort[t2_C];
+                    this.Invoke(new Action(() => { for (int i = 0; i < writeCoilCount; i++) { string? val = dgvMbWriteCoil.Rows[i].Cells[2].Value?.ToString(); wCoils[i] = (val == "1" || val?.ToLower() == "true"); } }));
+                    await modbusMaster!.WriteMultipleCoilsAsync(1, writeCoilStart, wCoils);
+                    ushort[] wRegs = new ushort[writeRegCount];
                     this.Invoke(new Action(() => {
-                        for (int i = 0; i < t2_C; i++)
+                        for (int i = 0; i < writeRegCount; i++)
                         {
                             DataGridViewRow row = dgvMbWriteReg.Rows[i];
                             string? tag = row.Tag?.ToString();
@@ -441,7 +441,7 @@ namespace Communications_tool
 
                             // A tagged row in the last slot has no partner. It falls to the 16-bit
                             // parse, where a value above 65535 or with decimals becomes 0.
-                            if (tag == "INT32" && i + 1 < t2_C)
+                            if (tag == "INT32" && i + 1 < writeRegCount)
                             {
                                 int valInt = 0; int.TryParse(val, out valInt);
                                 byte[] bytes = BitConverter.GetBytes(valInt);
@@ -450,7 +450,7 @@ namespace Communications_tool
                                 wRegs[i] = BitConverter.ToUInt16(bytes, 0);
                                 wRegs[i + 1] = BitConverter.ToUInt16(bytes, 2);
                             }
-                            else if (tag == "FLOAT" && i + 1 < t2_C)
+                            else if (tag == "FLOAT" && i + 1 < writeRegCount)
                             {
                                 float valFloat = 0; float.TryParse(val, out valFloat);
                                 byte[] bytes = BitConverter.GetBytes(valFloat);
@@ -464,12 +464,12 @@ namespace Communications_tool
                             }
                         }
                     }));
-                    await modbusMaster!.WriteMultipleRegistersAsync(1, t2_S, wRegs);
+                    await modbusMaster!.WriteMultipleRegistersAsync(1, writeRegStart, wRegs);
                     // Every request goes to unit id 1. The write-then-read order gives each cycle
                     // a fresh echo of the inputs.
-                    bool[] rCoils = await modbusMaster!.ReadInputsAsync(1, t3_S, t3_C);
+                    bool[] rCoils = await modbusMaster!.ReadInputsAsync(1, readCoilStart, readCoilCount);
                     this.Invoke(new Action(() => { for (int i = 0; i < rCoils.Length; i++) { dgvMbReadCoil.Rows[i].Cells[2].Value = rCoils[i] ? "1" : "0"; dgvMbReadCoil.Rows[i].Cells[2].Style.BackColor = rCoils[i] ? Color.LightGreen : Color.White; } }));
-                    ushort[] rRegs = await modbusMaster!.ReadInputRegistersAsync(1, t4_S, t4_C);
+                    ushort[] rRegs = await modbusMaster!.ReadInputRegistersAsync(1, readRegStart, readRegCount);
                     this.Invoke(new Action(() => {
                         for (int i = 0; i < rRegs.Length; i++)
                         {
