@@ -121,7 +121,7 @@ public partial class Form1 : Form
         this.Controls.Add(mainLayout);
 
         tabControl = new TabControl { Dock = DockStyle.Fill };
-        typeof(TabControl).InvokeMember("DoubleBuffered", _dbFlags, null, tabControl, new object[] { true });
+        typeof(TabControl).InvokeMember("DoubleBuffered", doubleBufferedFlags, null, tabControl, new object[] { true });
         mainLayout.Controls.Add(tabControl, 0, 0);
 
         InitModbusTab();

@@ -101,7 +101,7 @@ namespace Communications_tool
             AddPlusButton();
 
             pnlHmiCanvas = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, BorderStyle = BorderStyle.FixedSingle };
-            typeof(Panel).InvokeMember("DoubleBuffered", _dbFlags, null, pnlHmiCanvas, new object[] { true });
+            typeof(Panel).InvokeMember("DoubleBuffered", doubleBufferedFlags, null, pnlHmiCanvas, new object[] { true });
             pnlHmiCanvas.Paint += HmiCanvas_Paint;
             // A click on the empty canvas clears the selection.
             pnlHmiCanvas.MouseDown += (s, e) =>

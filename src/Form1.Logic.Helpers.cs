@@ -267,7 +267,7 @@ namespace Communications_tool
         private static void SetDoubleBuffered(DataGridView dgv)
         {
             typeof(DataGridView).InvokeMember(
-                "DoubleBuffered", _dbFlags, null, dgv, new object[] { true });
+                "DoubleBuffered", doubleBufferedFlags, null, dgv, new object[] { true });
         }
 
         private DataGridView CreateModbusGrid(string valHeader, bool readOnly)

@@ -225,8 +225,8 @@ namespace Communications_tool
 
             tabControl = new TabControl() { Dock = DockStyle.Fill };
             // DoubleBuffered is a protected property, so it is set through reflection using the
-            // _dbFlags binding flags to cut redraw flicker on tab switches.
-            typeof(TabControl).InvokeMember("DoubleBuffered", _dbFlags, null, tabControl, new object[] { true });
+            // doubleBufferedFlags binding flags to cut redraw flicker on tab switches.
+            typeof(TabControl).InvokeMember("DoubleBuffered", doubleBufferedFlags, null, tabControl, new object[] { true });
             mainLayout.Controls.Add(tabControl, 0, 0);
 
             // Tabs appear in the order of these calls.

@@ -28,7 +28,7 @@ namespace Communications_tool
         private const int EIP_START_INDEX = 32;
 
         // 反射快取：表格雙緩衝設定
-        private static readonly BindingFlags _dbFlags = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.SetProperty;
+        private static readonly BindingFlags doubleBufferedFlags = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.SetProperty;
 
         /// <summary>
         /// Flips one bit of the tag's target. For grids whose key contains "Coil", the cell holds a
@@ -602,7 +602,7 @@ namespace Communications_tool
         /// </summary>
         private static void SetDoubleBuffered(DataGridView dgv)
         {
-            typeof(DataGridView).InvokeMember("DoubleBuffered", _dbFlags, null, dgv, new object[] { true });
+            typeof(DataGridView).InvokeMember("DoubleBuffered", doubleBufferedFlags, null, dgv, new object[] { true });
         }
 
         /// <summary>
