@@ -52,7 +52,7 @@ namespace Communications_tool
         private readonly object virtualBusOutputRefreshSync = new object();
         private readonly object socketSync = new object();
 
-        // ==================== [v2.7] HMI 페이지(Tab) 관리 로직 ====================
+        // ==================== HMI 페이지(Tab) 관리 로직 ====================
         private List<(Button btn, string name)> hmiPages = new List<(Button btn, string name)>();
 
         private Dictionary<int, string> hmiPageStates = new Dictionary<int, string>();
@@ -84,7 +84,7 @@ namespace Communications_tool
         private Stack<string> redoStack = new Stack<string>();
         private string currentStateStr = "";
 
-        // [신규] 구동 제어용 변수
+        // 구동 제어용 변수
         private Dictionary<HmiTag, System.Threading.CancellationTokenSource> activeCodeBlocks = new Dictionary<HmiTag, System.Threading.CancellationTokenSource>();
 
         public Form1()

@@ -328,7 +328,7 @@ namespace Communications_tool
         }
 
 
-        #region 1. Modbus TCP 로직
+        #region Modbus TCP 로직
         private void BtnModbusConnect_Click(object? sender, EventArgs e)
         {
             // Clearing the flag before cancelling stops the loop's while condition even if its
@@ -506,7 +506,7 @@ namespace Communications_tool
         }
         #endregion
 
-        #region 2. EtherNet/IP Class 1 Logic
+        #region EtherNet/IP Class 1 Logic
 
         private void BtnEipConnect_Click(object? sender, EventArgs e)
         {

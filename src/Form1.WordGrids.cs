@@ -618,7 +618,7 @@ namespace Communications_tool
                 RowHeadersVisible = false,
                 BackgroundColor = Color.White,
                 AllowUserToResizeRows = false,
-                AllowUserToResizeColumns = false, // 需求2：禁止手動調拉伸
+                AllowUserToResizeColumns = false, // 禁止手動調拉伸
                 ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing
             };
             SetDoubleBuffered(dgv);
@@ -841,7 +841,7 @@ namespace Communications_tool
             if (IsBitRow(dgv.Rows[e.RowIndex]))
                 return;
 
-            // [需求] 32/32F 第二行不顯示 +/- 也不可展開
+            // 32/32F 第二行不顯示 +/- 也不可展開
             if (tag == "INT32" || tag == "FLOAT" || tag == "LINKED") return;
 
             string curBtn = dgv.Rows[e.RowIndex].Cells[0].Value?.ToString();
