@@ -312,8 +312,7 @@ namespace Communications_tool
             TabPage page = new TabPage("Modbus TCP");
             tabControl.TabPages.Add(page);
             // The toolbar docks at the top; the grid added later fills the remaining space.
-            FlowLayoutPanel toolStrip = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(10) };
-            FlowLayoutPanel ctrlPanel = toolStrip;
+            FlowLayoutPanel ctrlPanel = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(10) };
             page.Controls.Add(ctrlPanel);
 
             Label lblIp = new Label { Text = "Robot IP:", AutoSize = true, Anchor = AnchorStyles.Left, Font = new Font(this.Font, FontStyle.Bold), Margin = new Padding(5, 7, 5, 5) };
@@ -374,8 +373,7 @@ namespace Communications_tool
         {
             TabPage page = new TabPage("EtherNet/IP");
             tabControl.TabPages.Add(page);
-            FlowLayoutPanel toolStrip = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(10) };
-            FlowLayoutPanel ctrlPanel = toolStrip;
+            FlowLayoutPanel ctrlPanel = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(10) };
             page.Controls.Add(ctrlPanel);
 
             Label lblIp = new Label { Text = "Robot IP:", AutoSize = true, Anchor = AnchorStyles.Left, Font = new Font(this.Font, FontStyle.Bold), Margin = new Padding(5, 7, 5, 5) };
@@ -419,8 +417,7 @@ namespace Communications_tool
             TabPage page = new TabPage("Virtual Bus");
             tabControl.TabPages.Add(page);
 
-            FlowLayoutPanel toolStrip = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(10) };
-            FlowLayoutPanel ctrlPanel = toolStrip;
+            FlowLayoutPanel ctrlPanel = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(10) };
             page.Controls.Add(ctrlPanel);
 
             Label lblInfo = new Label { Text = "Master: Tester / Slave: OLP", AutoSize = true, Anchor = AnchorStyles.Left, Font = new Font(this.Font, FontStyle.Bold), Margin = new Padding(5, 7, 15, 5) };
