@@ -30,7 +30,7 @@ namespace Communications_tool
             var portLabel = new Label { Text = "Port:", AutoSize = true, Margin = new Padding(5, 7, 5, 5) };
             // Default port 8765 is only shown here; whatever text is in the box when
             // BtnVirtualBusOpen_Click runs is what that handler gets to use.
-            txtVirtualBusPort = new TextBox { Text = "8765", Width = 58, Margin = new Padding(3, 5, 5, 5) };
+            txtVirtualBusPort = new TextBox { Text = VirtualBusProtocol.DefaultPort.ToString(), Width = 58, Margin = new Padding(3, 5, 5, 5) };
             btnVirtualBusOpen = new Button { Text = "Open Virtual Bus", Width = 125, Height = 30, Margin = new Padding(5, 4, 8, 5) };
             btnVirtualBusOpen.Click += BtnVirtualBusOpen_Click;
             lblVirtualBusStatus = new Label { Text = "Closed", AutoSize = true, ForeColor = Color.Red, Margin = new Padding(5, 7, 15, 5) };
@@ -77,11 +77,11 @@ namespace Communications_tool
             // Despite its name, dgvVirtualBusInput is the OutW monitor: 128 rows from
             // EIP_START_INDEX with the prefix "OutW" and value "0". Unlike the write grid, it gets
             // no validating or change handlers.
-            dgvVirtualBusInput = CreateEipGrid("Value", true); AddInPlace32BitMenu(dgvVirtualBusInput); InitEipRows(dgvVirtualBusInput, EIP_START_INDEX, 128, "OutW", "0", false); groupOut.Controls.Add(dgvVirtualBusInput); ioSplit.Controls.Add(groupOut, 0, 0);
+            dgvVirtualBusInput = CreateEipGrid("Value", true); AddInPlace32BitMenu(dgvVirtualBusInput); InitEipRows(dgvVirtualBusInput, EIP_START_INDEX, VirtualBusProtocol.WordCount, "OutW", "0", false); groupOut.Controls.Add(dgvVirtualBusInput); ioSplit.Controls.Add(groupOut, 0, 0);
             var groupIn = new GroupBox { Text = "Tester -> OLP (Write) [InW] raw word control", Dock = DockStyle.Fill };
             // Only this InW grid gets number validation and VirtualBusOutput_CellValueChanged, so
             // edits to a cell value are checked first and then passed to that handler.
-            dgvVirtualBusOutput = CreateEipGrid("Value", false); dgvVirtualBusOutput.CellValidating += DgvNumber_CellValidating; dgvVirtualBusOutput.CellValueChanged += VirtualBusOutput_CellValueChanged; AddInPlace32BitMenu(dgvVirtualBusOutput); InitEipRows(dgvVirtualBusOutput, EIP_START_INDEX, 128, "InW", "0", false); groupIn.Controls.Add(dgvVirtualBusOutput); ioSplit.Controls.Add(groupIn, 1, 0);
+            dgvVirtualBusOutput = CreateEipGrid("Value", false); dgvVirtualBusOutput.CellValidating += DgvNumber_CellValidating; dgvVirtualBusOutput.CellValueChanged += VirtualBusOutput_CellValueChanged; AddInPlace32BitMenu(dgvVirtualBusOutput); InitEipRows(dgvVirtualBusOutput, EIP_START_INDEX, VirtualBusProtocol.WordCount, "InW", "0", false); groupIn.Controls.Add(dgvVirtualBusOutput); ioSplit.Controls.Add(groupIn, 1, 0);
 
             var remoteMappingBox = new GroupBox { Text = "Remote_IO_mapping.dat (project-specific IO)", Dock = DockStyle.Fill, Padding = new Padding(5) };
             dgvVirtualBusRemoteMapping = CreateVirtualBusRemoteMappingGrid();
@@ -129,8 +129,8 @@ namespace Communications_tool
             // toolbar.
             page.Controls.Add(ioSplit);
             ioSplit.BringToFront();
-            var groupIn = new GroupBox { Text = "Robot -> PC (Read) [OutW]", Dock = DockStyle.Fill }; dgvVirtualBusInput = CreateEipGrid("Value", true); AddInPlace32BitMenu(dgvVirtualBusInput); InitEipRows(dgvVirtualBusInput, EIP_START_INDEX, 128, "OutW", "0", false); groupIn.Controls.Add(dgvVirtualBusInput); ioSplit.Controls.Add(groupIn, 0, 0);
-            var groupOut = new GroupBox { Text = "PC -> Robot (Write) [InW]", Dock = DockStyle.Fill }; dgvVirtualBusOutput = CreateEipGrid("Value", false); dgvVirtualBusOutput.CellValidating += DgvNumber_CellValidating; dgvVirtualBusOutput.CellValueChanged += VirtualBusOutput_CellValueChanged; AddInPlace32BitMenu(dgvVirtualBusOutput); InitEipRows(dgvVirtualBusOutput, EIP_START_INDEX, 128, "InW", "0", false); groupOut.Controls.Add(dgvVirtualBusOutput); ioSplit.Controls.Add(groupOut, 1, 0);
+            var groupIn = new GroupBox { Text = "Robot -> PC (Read) [OutW]", Dock = DockStyle.Fill }; dgvVirtualBusInput = CreateEipGrid("Value", true); AddInPlace32BitMenu(dgvVirtualBusInput); InitEipRows(dgvVirtualBusInput, EIP_START_INDEX, VirtualBusProtocol.WordCount, "OutW", "0", false); groupIn.Controls.Add(dgvVirtualBusInput); ioSplit.Controls.Add(groupIn, 0, 0);
+            var groupOut = new GroupBox { Text = "PC -> Robot (Write) [InW]", Dock = DockStyle.Fill }; dgvVirtualBusOutput = CreateEipGrid("Value", false); dgvVirtualBusOutput.CellValidating += DgvNumber_CellValidating; dgvVirtualBusOutput.CellValueChanged += VirtualBusOutput_CellValueChanged; AddInPlace32BitMenu(dgvVirtualBusOutput); InitEipRows(dgvVirtualBusOutput, EIP_START_INDEX, VirtualBusProtocol.WordCount, "InW", "0", false); groupOut.Controls.Add(dgvVirtualBusOutput); ioSplit.Controls.Add(groupOut, 1, 0);
         }
         /// <summary>
         /// Builds the MC tab: local IPv4 choice, port, IN/OUT start addresses, an open-port button

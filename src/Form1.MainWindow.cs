@@ -424,7 +424,7 @@ namespace Communications_tool
             Label lblPort = new Label { Text = "Port:", AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(5, 7, 5, 5) };
             // The port box starts at 8765 and is free text here; its contents are parsed
             // elsewhere.
-            txtVirtualBusPort = new TextBox { Text = 8765.ToString(), Width = 58, Margin = new Padding(5, 5, 5, 5) };
+            txtVirtualBusPort = new TextBox { Text = VirtualBusProtocol.DefaultPort.ToString(), Width = 58, Margin = new Padding(5, 5, 5, 5) };
             btnVirtualBusOpen = new Button { Text = "Open Virtual Bus", Width = 125, Height = 30, Margin = new Padding(5, 4, 8, 5) };
             btnVirtualBusOpen.Click += BtnVirtualBusOpen_Click;
             lblVirtualBusStatus = new Label { Text = "Closed", AutoSize = true, Anchor = AnchorStyles.Left, ForeColor = Color.Red, Margin = new Padding(5, 7, 15, 5) };
@@ -461,7 +461,7 @@ namespace Communications_tool
             AddInPlace32BitMenu(dgvVirtualBusInput);
             // These grids pass false as the last row argument, whereas the EtherNet/IP tab passes
             // true for the same start index and count.
-            InitEipRows(dgvVirtualBusInput, EIP_START_INDEX, 128, "OutW", "0", false);
+            InitEipRows(dgvVirtualBusInput, EIP_START_INDEX, VirtualBusProtocol.WordCount, "OutW", "0", false);
             grpInput.Controls.Add(dgvVirtualBusInput);
             grid.Controls.Add(grpInput, 0, 0);
 
@@ -472,7 +472,7 @@ namespace Communications_tool
             // triggers VirtualBusOutput_CellValueChanged; the input grid has no such handler.
             dgvVirtualBusOutput.CellValueChanged += VirtualBusOutput_CellValueChanged;
             AddInPlace32BitMenu(dgvVirtualBusOutput);
-            InitEipRows(dgvVirtualBusOutput, EIP_START_INDEX, 128, "InW", "0", false);
+            InitEipRows(dgvVirtualBusOutput, EIP_START_INDEX, VirtualBusProtocol.WordCount, "InW", "0", false);
             grpOutput.Controls.Add(dgvVirtualBusOutput);
             grid.Controls.Add(grpOutput, 1, 0);
         }

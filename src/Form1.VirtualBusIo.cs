@@ -242,7 +242,7 @@ namespace Communications_tool
 
             // Bit addresses start at 512 and use 16 bits per word: In[530] gives bitIndex 18, so
             // it reads word row 1, bit 2.
-            int bitIndex = index - 512;
+            int bitIndex = index - VirtualBusProtocol.BitStart;
             int bitWordIndex = bitIndex / 16;
             if (bitIndex < 0 || bitWordIndex < 0 || bitWordIndex >= rows.Count)
             {
@@ -295,7 +295,7 @@ namespace Communications_tool
             }
             else
             {
-                int bitIndex = index - 512;
+                int bitIndex = index - VirtualBusProtocol.BitStart;
                 if (bitIndex < 0) return false;
                 wordIndex = bitIndex / 16;
                 // A bit write is read-modify-write on the current word, so other bits in the same
