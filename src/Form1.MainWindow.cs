@@ -433,11 +433,11 @@ namespace Communications_tool
             btnVbIn512On.Click += (sender, args) => SetVirtualBusInputBit(true);
             Button btnVbIn512Off = new Button { Text = "In[512] OFF", Width = 82, Height = 30, Margin = new Padding(3, 4, 3, 5) };
             btnVbIn512Off.Click += (sender, args) => SetVirtualBusInputBit(false);
-            Button btnVbIn512Toggle = new Button { Text = "Pulse", Width = 58, Height = 30, Margin = new Padding(3, 4, 8, 5) };
+            Button btnVbIn512Pulse = new Button { Text = "Pulse", Width = 58, Height = 30, Margin = new Padding(3, 4, 8, 5) };
             // Pulse sets the bit on, waits 200 ms without blocking the UI thread, then sets it
             // off. A second click during the wait starts an overlapping pulse, so the bit turns
             // off 200 ms after the first click and again after the second.
-            btnVbIn512Toggle.Click += async (sender, args) =>
+            btnVbIn512Pulse.Click += async (sender, args) =>
             {
                 SetVirtualBusInputBit(true);
                 await Task.Delay(200);
@@ -446,7 +446,7 @@ namespace Communications_tool
             lblVirtualBusIoStatus = new Label { Text = "IO: no packet", AutoSize = true, Anchor = AnchorStyles.Left, ForeColor = Color.DarkSlateGray, Margin = new Padding(5, 7, 5, 5) };
             Label lblVbIoInfo = new Label { Text = "In/Out[512+] · InW/OutW[32..159]", AutoSize = true, Anchor = AnchorStyles.Left, ForeColor = Color.DarkSlateGray, Margin = new Padding(5, 7, 5, 5) };
 
-            ctrlPanel.Controls.AddRange(new Control[] { lblInfo, lblPort, txtVirtualBusPort, btnVirtualBusOpen, lblVirtualBusStatus, btnVbIn512On, btnVbIn512Off, btnVbIn512Toggle, lblVirtualBusIoStatus, lblVbIoInfo });
+            ctrlPanel.Controls.AddRange(new Control[] { lblInfo, lblPort, txtVirtualBusPort, btnVirtualBusOpen, lblVirtualBusStatus, btnVbIn512On, btnVbIn512Off, btnVbIn512Pulse, lblVirtualBusIoStatus, lblVbIoInfo });
 
             // Same layout as the EtherNet/IP tab: one row split into equal read and write halves.
             TableLayoutPanel grid = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(5, 10, 5, 5), RowCount = 1, ColumnCount = 2 };
