@@ -530,26 +530,26 @@ namespace Communications_tool
                 {
                     // IoType 0 entries are listed as INPUT and are the only rows given active
                     // buttons.
-                    bool output = mapping.IoType == 0;
+                    bool isInput = mapping.IoType == 0;
                     bool parsed = mapping.Mapped && TryParseVirtualBusAddress(mapping.Address, out _, out _);
                     int value = parsed ? ReadVirtualBusAddressValue(mapping.Address) : 0;
                     // Button text is blank for rows that cannot be written. Pulse appears only for
                     // one-unit entries. A nameless entry shows as, for example, "FuncId 7".
                     int rowIndex = dgvVirtualBusRemoteMapping.Rows.Add(
-                        output ? "INPUT" : "OUTPUT",
+                        isInput ? "INPUT" : "OUTPUT",
                         parsed ? mapping.Address : "unmapped",
                         mapping.Length,
                         string.IsNullOrWhiteSpace(mapping.Name) ? "FuncId " + mapping.FuncId : mapping.Name,
                         parsed ? value.ToString() : "--",
-                        output && parsed ? "ON / SET" : "",
-                        output && parsed ? "OFF / 0" : "",
-                        output && parsed && mapping.Length == 1 ? "Pulse" : "");
+                        isInput && parsed ? "ON / SET" : "",
+                        isInput && parsed ? "OFF / 0" : "",
+                        isInput && parsed && mapping.Length == 1 ? "Pulse" : "");
                     DataGridViewRow row = dgvVirtualBusRemoteMapping.Rows[rowIndex];
                     row.Tag = mapping;
                     row.DefaultCellStyle.BackColor = !parsed ? Color.FromArgb(242, 242, 242) : value != 0 ? Color.FromArgb(232, 248, 234) : Color.White;
                     // Button cells from index 5 onward are greyed out for read-only or unmapped
                     // rows.
-                    if (!output || !parsed)
+                    if (!isInput || !parsed)
                     {
                         for (int cellIndex = 5; cellIndex < dgvVirtualBusRemoteMapping.Columns.Count; cellIndex++)
                             row.Cells[cellIndex].Style.ForeColor = Color.Gray;
