@@ -568,7 +568,6 @@ namespace Communications_tool
                 }
 
                 sessionCts.Token.ThrowIfCancellationRequested();
-                sessionCts.Token.ThrowIfCancellationRequested();
 
                 newClient = new RobotEipClient();
                 // The T→O length is requested at the fixed EIP_IO_BYTES size.
