@@ -586,7 +586,7 @@ namespace Communications_tool
             // The address family before "[" is used to judge which grids logically fit: "OutW[3]"
             // gives "OutW".
             string baseWord = wordIdKey.Contains("[") ? wordIdKey.Substring(0, wordIdKey.IndexOf('[')) : wordIdKey;
-            (DataGridView dgv, DataGridViewRow row, int idCol, int valCol, string key, bool match1, bool match2)? bestRecord = null;
+            (DataGridView dgv, DataGridViewRow row, int idCol, int valCol, string key, bool fitsAddressFamily, bool onConnectedSource)? bestRecord = null;
 
             foreach (var entry in hmiGridMap)
             {
@@ -600,7 +600,7 @@ namespace Communications_tool
                     // True when the grid name names this family directly or through one of the
                     // listed pairings, for example an "In" address in a grid whose name contains
                     // "(InW)" or "Write Coils".
-                    bool isLogicalMatch1 = entry.Key.Contains("(" + baseWord + ")") ||
+                    bool fitsAddressFamily = entry.Key.Contains("(" + baseWord + ")") ||
                                           ((baseWord == "In" && entry.Key.Contains("(InW)")) ||
                                            (baseWord == "Out" && entry.Key.Contains("(OutW)")) ||
                                            (baseWord == "In" && entry.Key.Contains("Write Coils")) ||
@@ -610,12 +610,12 @@ namespace Communications_tool
                                            (baseWord.StartsWith("D") && entry.Key.Contains("[MC]")));
 
                     // True when the grid belongs to a source that is currently connected.
-                    bool isLogicalMatch2 = (isEipConnected && entry.Key.Contains("[EIP]")) ||
+                    bool onConnectedSource = (isEipConnected && entry.Key.Contains("[EIP]")) ||
                                           (isVirtualBusConnected && entry.Key.Contains("[Virtual Bus]")) ||
                                           (isModbusConnected && entry.Key.Contains("[Modbus]")) ||
                                           (isMcConnected && entry.Key.Contains("[MC]"));
 
-                    if (isLogicalMatch1 && isLogicalMatch2)
+                    if (fitsAddressFamily && onConnectedSource)
                     {
                         // Preferred instance on the active source: adopt as the canonical grid
                         // (also keeps reading from it if the source later disconnects).
@@ -625,12 +625,12 @@ namespace Communications_tool
 
                     // Score kandidat — preferensi grid yang terhubung, lalu yang cocok secara logis.
                     if (!bestRecord.HasValue ||
-                        (!bestRecord.Value.match2 && isLogicalMatch2) ||
-                        (bestRecord.Value.match2 == isLogicalMatch2 && !bestRecord.Value.match1 && isLogicalMatch1))
+                        (!bestRecord.Value.onConnectedSource && onConnectedSource) ||
+                        (bestRecord.Value.onConnectedSource == onConnectedSource && !bestRecord.Value.fitsAddressFamily && fitsAddressFamily))
                     {
                         // Connected grids rank above unconnected ones, then logical fits above the
                         // rest; on a tie the grid met first in hmiGridMap keeps its place.
-                        bestRecord = (dgv, row, idCol, valCol, entry.Key, isLogicalMatch1, isLogicalMatch2);
+                        bestRecord = (dgv, row, idCol, valCol, entry.Key, fitsAddressFamily, onConnectedSource);
                     }
                 }
             }
