@@ -575,12 +575,12 @@ namespace Communications_tool
             // any other grid is scanned.
             if (!string.IsNullOrEmpty(intendedGridKey) && hmiGridMap.ContainsKey(intendedGridKey))
             {
-                var iDgv = hmiGridMap[intendedGridKey];
-                int iCol = 0;
-                if (iDgv.Columns.Count > 0 && iDgv.Columns[0].Name == "exp") iCol = 1;
-                int iVCol = iDgv.Columns.Count - 1;
-                var iRow = FindRowByIdKey(iDgv, wordIdKey, iCol);
-                if (iRow != null) return (iDgv, iRow, iCol, iVCol);
+                var intendedDgv = hmiGridMap[intendedGridKey];
+                int intendedIdCol = 0;
+                if (intendedDgv.Columns.Count > 0 && intendedDgv.Columns[0].Name == "exp") intendedIdCol = 1;
+                int intendedValCol = intendedDgv.Columns.Count - 1;
+                var intendedRow = FindRowByIdKey(intendedDgv, wordIdKey, intendedIdCol);
+                if (intendedRow != null) return (intendedDgv, intendedRow, intendedIdCol, intendedValCol);
             }
 
             // The address family before "[" is used to judge which grids logically fit: "OutW[3]"
