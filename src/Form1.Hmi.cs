@@ -710,15 +710,15 @@ namespace Communications_tool
                     string highVal = dgv.Rows[nextRowIdx].Cells[valCol].Value?.ToString() ?? "0";
 
                     // Combine rawVal and highVal to formats Int32 or Float
-                    ushort.TryParse(rawVal, out ushort w1);
-                    ushort.TryParse(highVal, out ushort w2);
+                    ushort.TryParse(rawVal, out ushort lowWord);
+                    ushort.TryParse(highVal, out ushort highWord);
                     // The row's own word fills bytes 0 to 1 and the next row's word fills bytes 2
                     // to 3, making it the low half. For example, low 1 and high 1 give Int32
                     // 65537, and low 0 with high 0x3F80 give Float 1.000 on a little-endian
                     // machine.
                     byte[] bytes = new byte[4];
-                    BitConverter.GetBytes(w1).CopyTo(bytes, 0);
-                    BitConverter.GetBytes(w2).CopyTo(bytes, 2);
+                    BitConverter.GetBytes(lowWord).CopyTo(bytes, 0);
+                    BitConverter.GetBytes(highWord).CopyTo(bytes, 2);
 
                     if (tag.DataType == "Int32")
                     {
