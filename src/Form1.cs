@@ -265,7 +265,7 @@ namespace Communications_tool
             // deleted, the re-index below drops that slot.
             hmiPageStates[currentHmiPageIndex] = GetCanvasStateStr();
             // Re-index states
-            var newStates = new Dictionary<int, string>(hmiPageStates);
+            var oldStates = new Dictionary<int, string>(hmiPageStates);
             hmiPageStates.Clear();
             int j = 0;
             // Walks the old indexes, which run up to the pre-removal count, and skips the deleted
@@ -274,7 +274,7 @@ namespace Communications_tool
             {
                 if (i != index)
                 {
-                    if (newStates.TryGetValue(i, out string? st))
+                    if (oldStates.TryGetValue(i, out string? st))
                         hmiPageStates[j] = st;
                     j++;
                 }
