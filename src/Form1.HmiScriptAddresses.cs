@@ -216,8 +216,8 @@ namespace Communications_tool {
                         // GridKey is cleared before resolving and restored if nothing is found, so
                         // a failed lookup changes the tag only when a fallback row is chosen.
                         t.GridKey = null;
-                        var rp = ResolveGrid(t);
-                        if (rp.Item2 == null) {
+                        var resolved = ResolveGrid(t);
+                        if (resolved.Item2 == null) {
                             t.GridKey = oldGridKey;
                             string defaultGridKey = GetDefaultHmiGridKey(t);
                             if (!string.IsNullOrEmpty(defaultGridKey) && hmiGridMap.ContainsKey(defaultGridKey)) {
@@ -233,13 +233,13 @@ namespace Communications_tool {
                                 if (fallbackRow != null) {
                                     t.GridKey = defaultGridKey;
                                     t.IdKey = fallbackRow.Cells[fallbackIdCol].Value?.ToString() ?? "";
-                                    rp = ResolveGrid(t);
+                                    resolved = ResolveGrid(t);
                                 }
                             }
                         }
                         // The condition, true and false target infos are rewritten with the tag's
                         // grid key only when the tag resolved.
-                        if (rp.Item2 != null) {
+                        if (resolved.Item2 != null) {
                             UpdateInfoStringGrid(ref t.CondTargetInfo, t.GridKey);
                             UpdateInfoStringGrid(ref t.TrueTargetInfo, t.GridKey);
                             UpdateInfoStringGrid(ref t.FalseTargetInfo, t.GridKey);
