@@ -569,8 +569,7 @@ namespace Communications_tool
                 return;
             }
 
-            var ctrlRef = sender as Control;
-            var widget = FindWidget(ctrlRef);
+            var widget = FindWidget(sender as Control);
             if (widget == null) return;
 
             widget.Cursor = Cursors.SizeAll;
